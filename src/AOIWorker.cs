@@ -4,6 +4,7 @@ using mjAutomationTools;
 using mjUtility;
 using Matrox.MatroxImagingLibrary;
 using ProcedureEventArgs = System.EventArgs;
+using IniF = mjUtility.IniF;
 
 namespace AOIKernel
 {

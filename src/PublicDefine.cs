@@ -105,12 +105,6 @@ namespace AOIKernel
              Short = 8,
          }
 
-         public enum aoiDCDefectType
-         {
-             Dark = 1,
-             Light = 2,
-         }
-
          public enum aoiLearnType
          {
              LearnPieceRegion = 0,

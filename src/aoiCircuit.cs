@@ -3,29 +3,6 @@ using System.Drawing;
 
 namespace AOIKernel
 {
-    public enum aoiCircuitType
-    {
-        Line,
-        Plane
-    }
-
-    public enum aoiEdgeType
-    {
-        None,
-        Normal,
-        Outside,
-        Hole,
-        SE,
-        S
-    }
-
-    public enum aoiEndPointType
-    {
-        Normal,
-        Round,
-        Square
-    }
-
     public class aoiCircuitItem
     {
         public aoiCircuitType CircuitType;

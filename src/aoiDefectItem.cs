@@ -6,37 +6,6 @@ namespace AOIKernel
 {
     #region 缺陷类型定义
     /// <summary>
-    /// 图像分割检测类型
-    /// </summary>
-    public enum aoiDefectType
-    {
-        /// <summary>
-        /// 异色
-        /// </summary>
-        Circuit = 0x1,
-        /// <summary>
-        /// 瓷面异物
-        /// </summary>
-        Base = 0x2,
-        /// <summary>
-        /// 边缘检测
-        /// </summary>
-        EdgePoint = 0x4,
-        /// <summary>
-        /// 短路
-        /// </summary>
-        Short = 0x20,
-
-        /// <summary>
-        /// 线宽
-        /// </summary>
-        LineWidth = 0x8,
-        /// <summary>
-        /// 线距
-        /// </summary>
-        LineDist = 0x10,
-    }
-    /// <summary>
     /// 异色缺陷类型
     /// </summary>
     public enum aoiDCDefectType
@@ -171,7 +140,7 @@ namespace AOIKernel
             string result = "";
             if ((def_type & aoiDefectType.Base) > 0) { result += "瓷面异物|"; }
             if ((def_type & aoiDefectType.Circuit) > 0) { result += "线路异色|"; }
-            if ((def_type & aoiDefectType.EdgePoint) > 0) { result += "边缘缺失|"; }
+            if ((def_type & aoiDefectType.Edge) > 0) { result += "边缘缺失|"; }
             if ((def_type & aoiDefectType.LineWidth) > 0) { result += "线宽缺失|"; }
             if ((def_type & aoiDefectType.LineDist) > 0) { result += "线距缺失|"; }
             if ((def_type & aoiDefectType.Short) > 0) { result += "短路|"; }

@@ -351,11 +351,11 @@ namespace AOIKernel
         /// </summary>
         public double ParkX
         {
-            // In Mass mode the Auto park position is used. Every other mode uses the manual park
+            // In Auto (mass production) mode the Auto park position is used. Every other mode uses the manual park
             // position. The same rule applies to ParkY and ParkZ.
             get
             {
-                if (m_produce_info.Mode != aoiProduceMode.Mass)
+                if (m_produce_info.Mode != aoiProduceMode.Auto)
                 {
                     return m_park_x;
                 }
@@ -374,7 +374,7 @@ namespace AOIKernel
         {
             get
             {
-                if (m_produce_info.Mode != aoiProduceMode.Mass)
+                if (m_produce_info.Mode != aoiProduceMode.Auto)
                 {
                     return m_park_y;
                 }
@@ -393,7 +393,7 @@ namespace AOIKernel
         {
             get
             {
-                if (m_produce_info.Mode != aoiProduceMode.Mass)
+                if (m_produce_info.Mode != aoiProduceMode.Auto)
                 {
                     return m_park_z;
                 }
@@ -781,7 +781,7 @@ namespace AOIKernel
         protected override void OnMotionDone(object sender, mjMotionEventArgs e)
         {
             aoiProcedureDefine define = (aoiProcedureDefine)e.Motion.Identify;
-            mjMotionExecuteState state = e.Motion.State;
+            mjMotionStepState state = e.Motion.State;
 
             base.OnMotionDone(sender, e);
             base.WriteLog(string.Format("Procedure {0} end", define.ToString()));
