@@ -622,7 +622,7 @@ namespace AOIKernel
             // mil_frame_img_roi is the full strip buffer in buffer coordinates. Search windows and
             // piece windows are clipped against it so no MIL child buffer reaches outside the
             // strip.
-            Rectangle mil_frame_img_roi = new Rectangle(0, 0, m_frame_size.Width, m_frame_size.Width * m_recipe.FrameNumY);
+            Rectangle mil_frame_img_roi = new Rectangle(0, 0, m_frame_size.Width, m_frame_size.Height * m_recipe.FrameNumY);
             Rectangle mil_pcs_test_roi = new Rectangle(0, 0, pcs_item.StripPieceRoi.Width, pcs_item.StripPieceRoi.Height);
 
             TimerStart();
@@ -1751,7 +1751,7 @@ namespace AOIKernel
 
                     int white_count = 0;
                     aoiProcess.FindContentCount(mil_pcs_img8_data, point_item.PiecePoint, point_item.NormalVector,
-                         out white_count, aoiProcess.FindContentType.Black, (int)(lc_item.LineCheckItem.CheckWidth / 2.0 + proc_param.LineDistTestInflate), gray_thd);
+                         out white_count, aoiProcess.FindContentType.Black, (int)(lc_item.LineCheckItem.CheckWidth / 2.0 + proc_param.LineWidthTestInflate), gray_thd);
 
                     point_item.SetTestEdgeValue(t_dist1, t_dist2);
                     point_item.SetTestWidth(white_count);
@@ -1832,9 +1832,9 @@ namespace AOIKernel
                             def_item.StripPolygon = Geometric.OffsetPointArrayWithClone(roi_list.ToArray(), pcs_item.StripPieceMatchImageRoi.Location);
                             def_item.LineDefectType = def_type;
                             // DefectWidth is estimated from the outline point count times
-                            // LineDistTestGap, even in the line-width check. For example, 3 defect
-                            // points give 7 outline points, and with a gap of 2 this yields 13.
-                            def_item.DefectWidth = (roi_list.Count - 1) * (int)m_proc_param.LineDistTestGap + 1 ;
+                            // LineWidthTestGap. For example, 3 defect points give 7 outline
+                            // points, and with a gap of 2 this yields 13.
+                            def_item.DefectWidth = (roi_list.Count - 1) * (int)m_proc_param.LineWidthTestGap + 1 ;
                             def_item.MaxDiffRatio = max_ratio;
                             def_item.MinDiffRatio = min_ratio;
                             def_item.MinFillRatio = min_wd_ratio;
