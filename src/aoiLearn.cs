@@ -869,9 +869,9 @@ namespace AOIKernel
                                 if (!isbad)
                                 {
                                     PointF extendVecPt1 = GEO.ExtendVector(lineStartPt, checkv, -proc_param.LineDistExamExrendDiffDist);
-                                    double[] extend_widthd = TestWidth(GEO.InterpolatePoints(lineStartPt, extendVecPt1), linev, proc_param.LineWidthMinWidth / 2.0f, proc_param.LineWidthMaxWidth / 2.0f, mil_pcs_img8_data, comp_thd, aoiProcess.FindEdgeType.Black_to_White);
+                                    double[] extend_widthd = TestWidth(GEO.InterpolatePoints(lineStartPt, extendVecPt1), linev, proc_param.LineDistMinWidth / 2.0f, proc_param.LineDistMaxWidth / 2.0f, mil_pcs_img8_data, comp_thd, aoiProcess.FindEdgeType.Black_to_White);
                                     PointF extendVecPt2 = GEO.ExtendVector(lineEndPt, checkv, proc_param.LineDistExamExrendDiffDist);
-                                    double[] extend_widthd2 = TestWidth(GEO.InterpolatePoints(lineEndPt, extendVecPt2), linev, proc_param.LineWidthMinWidth / 2.0f, proc_param.LineWidthMaxWidth / 2.0f, mil_pcs_img8_data, comp_thd, aoiProcess.FindEdgeType.Black_to_White);
+                                    double[] extend_widthd2 = TestWidth(GEO.InterpolatePoints(lineEndPt, extendVecPt2), linev, proc_param.LineDistMinWidth / 2.0f, proc_param.LineDistMaxWidth / 2.0f, mil_pcs_img8_data, comp_thd, aoiProcess.FindEdgeType.Black_to_White);
 
                                     bool isbad_extend = false;
                                     bool isbad_extend2 = false;

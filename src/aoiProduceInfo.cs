@@ -75,7 +75,7 @@ namespace AOIKernel
             {
                 infoSec["StartTime"].ValueDateTime = Date;
             }
-            infoSec["FinalTime"].ValueDateTime = Date;
+            infoSec["FinalTime"].ValueDateTime = DateTime.Now;
 
             infoSec["PanelNum"].ValueInt32 = PanelNum;
             infoSec["PanelOkNum"].ValueInt32 = PanelOkNum;
