@@ -620,6 +620,7 @@ namespace AOIKernel
 
             m_produce_info = new aoiProduceInfo(string.Format("{0}\\Produce", m_setting_fs.LogPath));
             m_used_info.Load(string.Format("{0}\\aoiUsedInfo.ini", m_setting_fs.InfoPath));
+            m_produce_info.Mode = m_used_info.ProduceMode;
             m_kernel.ProcParam.Load(string.Format("{0}\\aoiProcessParam.ini", m_setting_fs.InfoPath));
 
             return true;
