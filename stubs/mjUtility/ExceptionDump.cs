@@ -1,15 +1,32 @@
-// Replacement written for this project (compile skeleton; filled in by the replacement work).
+// Replacement of the maker's mjUtility exception log (LogF.ExceptionDump), written for this project.
 using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
-using Matrox.MatroxImagingLibrary;
+using System.IO;
 
 namespace mjUtility.LogF
 {
     public static class ExceptionDump
     {
-        public static void DumpToFile(Exception err) { throw new NotImplementedException(); }
-    }
+        private static readonly object s_lock = new object();
 
+        /// <summary>
+        /// Writes the exception to the console and appends it, with the time, to
+        /// Log/Exception_yyyyMMdd.log in the temp folder. Never throws.
+        /// </summary>
+        public static void DumpToFile(Exception err)
+        {
+            string text = string.Format("{0:yyyy/MM/dd HH:mm:ss.fff} {1}{2}", DateTime.Now, err, Environment.NewLine);
+            Console.Error.Write(text);
+            try
+            {
+                string dir = Path.Combine(Path.GetTempPath(), "Log");
+                lock (s_lock)
+                {
+                    Directory.CreateDirectory(dir);
+                    File.AppendAllText(Path.Combine(dir, string.Format("Exception_{0:yyyyMMdd}.log", DateTime.Now)), text);
+                }
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+        }
+    }
 }
