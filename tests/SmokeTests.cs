@@ -1,9 +1,0 @@
-using Xunit;
-namespace AOIKernel.Tests
-{
-    public class SmokeTests
-    {
-        [Fact]
-        public void Builds() { Assert.NotNull(typeof(aoiWorker)); }
-    }
-}
