@@ -1,17 +1,27 @@
-// Replacement written for this project (compile skeleton; filled in by the replacement work).
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
-using Matrox.MatroxImagingLibrary;
+// Replacement of mjMILUtility's MilKernel, written for this project (the library is not to be had).
+// There is no MIL to start or license: the licence check always fails.
 
 namespace mjMILUtility
 {
     public static class MilKernel
     {
-        public static bool ExamLicense() { throw new NotImplementedException(); }
-        public static void Initial() { throw new NotImplementedException(); }
-        public static void Release() { throw new NotImplementedException(); }
-    }
+        /// <summary>
+        /// Nothing to start: the MIL object registry needs no setup.
+        /// </summary>
+        public static void Initial()
+        {
+        }
 
+        /// <summary>
+        /// The MIL licence query. No MIL licence exists here, so the answer is always no.
+        /// </summary>
+        public static bool ExamLicense()
+        {
+            return false;
+        }
+
+        public static void Release()
+        {
+        }
+    }
 }

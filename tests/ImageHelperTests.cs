@@ -1,0 +1,148 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Matrox.MatroxImagingLibrary;
+using mjMILUtility;
+using Xunit;
+
+namespace AOIKernel.Tests
+{
+    public class ImageHelperTests
+    {
+        /// <summary>
+        /// Job 19: LoadImage reads an 8-bit gray PNG through a stream into an independent bitmap with
+        /// the same pixels (CopyImage's deep copy), and gives null for a missing file.
+        /// </summary>
+        [Fact]
+        public void LoadImageGivesAnIndependentCopyOfTheFile()
+        {
+            using (var dir = new TestFolder())
+            {
+                MIL_ID img = Gradient(7, 5);
+                string png = dir.File("a.png");
+                using (Bitmap bmp = MilBuffer.ToManagedBitmap(img, PixelFormat.Format8bppIndexed))
+                using (FileStream fs = File.Create(png))
+                    bmp.Save(fs, ImageFormat.Png);
+                using (Bitmap loaded = aoiProcess.LoadImage(png))
+                {
+                    File.Delete(png);
+                    Assert.Equal(PixelFormat.Format8bppIndexed, loaded.PixelFormat);
+                    Assert.Equal(Values(img), Values(loaded));
+                }
+                Assert.Null(aoiProcess.LoadImage(png));
+                MIL.MbufFree(img);
+            }
+        }
+
+        /// <summary>
+        /// 8-bit images come back exactly from PNG, BMP (MbufExport) and TIFF (MbufSave through
+        /// SaveMILImage8/LoadMILImage8, the recipe's match images); a 1-bit mask is saved as 0/255.
+        /// </summary>
+        [Fact]
+        public void ImageFilesRoundTripExactly()
+        {
+            using (var dir = new TestFolder())
+            {
+                MIL_ID img = Gradient(13, 6);
+                MIL.MbufExport(dir.File("b.bmp"), MIL.M_BMP, img);
+                MIL.MbufExport(dir.File("c.tiff"), 4101L, img);
+                aoiProcess.SaveMILImage8(img, dir.File("d.tiff"));
+                using (Bitmap bmp = MilBuffer.ToManagedBitmap(img, PixelFormat.Format8bppIndexed))
+                using (FileStream fs = File.Create(dir.File("e.png")))
+                    bmp.Save(fs, ImageFormat.Png);
+                foreach (string name in new[] { "b.bmp", "c.tiff", "d.tiff", "e.png" })
+                {
+                    MIL_ID back = MIL.M_NULL;
+                    aoiProcess.LoadMILImage8(ref back, dir.File(name));
+                    Assert.Equal(Values(img), Values(back));
+                    MIL.MbufFree(back);
+                }
+                using (Bitmap bmp = aoiProcess.LoadImage(dir.File("d.tiff")))
+                {
+                    MIL_ID back = MilBuffer.AllocImage8FromeBitmap(bmp);
+                    Assert.Equal(Values(img), Values(back));
+                    MIL.MbufFree(back);
+                }
+
+                MIL_ID mask = MilBuffer.AllocImage1(new Size(3, 2));
+                MIL.MbufClear(mask, MIL.M_COLOR_WHITE);
+                MIL.MbufSave(dir.File("m.tif"), mask);
+                MIL_ID gray = MIL.M_NULL;
+                aoiProcess.LoadMILImage8(ref gray, dir.File("m.tif"));
+                Assert.All(Values(gray), v => Assert.Equal(255, v));
+                MIL.MbufFree(gray);
+                MIL.MbufFree(mask);
+                MIL.MbufFree(img);
+            }
+        }
+
+        /// <summary>
+        /// Child buffers (nested too) write into their parent's memory and stay readable through
+        /// MilImageData after the child is freed; a child reaching outside throws. MbufCreate2d wraps
+        /// caller memory, and MimFlip swaps rows in place.
+        /// </summary>
+        [Fact]
+        public unsafe void ChildBuffersShareTheParentMemory()
+        {
+            MIL_ID parent = MilBuffer.AllocImage8(new Size(10, 8));
+            MIL_ID child = MilBuffer.AttachROI(parent, new Rectangle(2, 3, 5, 4));
+            MIL_ID grandchild = MilBuffer.AttachROI(child, new Rectangle(1, 1, 2, 2));
+            MIL.MbufClear(child, MIL.M_COLOR888(7, 7, 7));
+            MIL.MbufClear(grandchild, 300);
+            var data = new MilImageData(grandchild);
+            MIL.MbufFree(grandchild);
+            MIL.MbufFree(child);
+            byte* p = (byte*)data.Scan0;
+            Assert.Equal(10, data.Stride);
+            Assert.Equal(255, p[data.Stride + 1]);
+            Assert.Equal(16 * 7 + 4 * 255, Values(parent).Sum());
+            Assert.Equal(255, aoiProcess.GetImage8Value(parent, new Point(3, 4)));
+            Assert.Throws<ArgumentOutOfRangeException>(() => MilBuffer.AttachROI(parent, new Rectangle(6, 0, 5, 1)));
+            Assert.Throws<ArgumentOutOfRangeException>(() => MilBuffer.AttachROI(parent, new Rectangle(0, 0, 0, 1)));
+
+            IntPtr mem = Marshal.AllocHGlobal(4 * 3);
+            for (int i = 0; i < 12; i++)
+                ((byte*)mem)[i] = (byte)i;
+            MIL_ID alias = MIL.M_NULL;
+            MIL.MbufCreate2d(MIL.M_DEFAULT_HOST, 3, 3, 8, MIL.M_IMAGE + MIL.M_PROC, 65536L, 4, (ulong)(long)mem, ref alias);
+            MIL_ID frame = MilBuffer.AllocImage8(new Size(3, 3));
+            MIL.MbufCopy(alias, frame);
+            MIL.MbufFree(alias);
+            MIL.MimFlip(frame, frame, MIL.M_FLIP_VERTICAL, MIL.M_NULL);
+            Assert.Equal(new[] { 8, 9, 10, 4, 5, 6, 0, 1, 2 }, Values(frame));
+            Assert.Equal(11, ((byte*)mem)[11]);
+            Marshal.FreeHGlobal(mem);
+            MIL.MbufFree(frame);
+            MIL.MbufFree(parent);
+        }
+
+        private static MIL_ID Gradient(int w, int h)
+        {
+            MIL_ID img = MilBuffer.AllocImage8(new Size(w, h));
+            var data = new MilImageData(img);
+            for (int i = 0; i < w * h; i++)
+                Marshal.WriteByte(data.Scan0, i, (byte)(i * 37 % 256));
+            return img;
+        }
+
+        private static int[] Values(MIL_ID img)
+        {
+            Size s = MilBuffer.GetImageSize(img);
+            int[] v = new int[s.Width * s.Height];
+            MIL.MbufGet2d(img, 0, 0, s.Width, s.Height, v);
+            return v;
+        }
+
+        private static int[] Values(Bitmap bmp)
+        {
+            int[] v = new int[bmp.Width * bmp.Height];
+            for (int y = 0; y < bmp.Height; y++)
+                for (int x = 0; x < bmp.Width; x++)
+                    v[y * bmp.Width + x] = bmp.GetPixel(x, y).R;
+            return v;
+        }
+    }
+}
