@@ -119,6 +119,92 @@ namespace AOIKernel.Tests
             MIL.MbufFree(parent);
         }
 
+        /// <summary>
+        /// MimBinarize: LESS/GREATER strict, _OR_EQUAL inclusive, M_FIXED + cond as the bare cond,
+        /// M_COMPOSITE_MIN_FIXED as "greater than"; M_BIMODAL (DoMilAutoBinarize) returns a threshold
+        /// between the two modes. The mask statistics DoBlob uses count only under the mask.
+        /// </summary>
+        [Fact]
+        public void BinarizeConditionsAndMaskStatistics()
+        {
+            MIL_ID src = Row(100, 127, 128, 129, 200);
+            MIL_ID dst = MilBuffer.AllocImage1(new Size(5, 1));
+            var expected = new[]
+            {
+                Tuple.Create(MIL.M_GREATER, new[] { 0, 0, 0, 1, 1 }),
+                Tuple.Create(MIL.M_FIXED + MIL.M_GREATER, new[] { 0, 0, 0, 1, 1 }),
+                Tuple.Create(MIL.M_COMPOSITE_MIN_FIXED, new[] { 0, 0, 0, 1, 1 }),
+                Tuple.Create(MIL.M_LESS, new[] { 1, 1, 0, 0, 0 }),
+                Tuple.Create(MIL.M_FIXED + MIL.M_GREATER_OR_EQUAL, new[] { 0, 0, 1, 1, 1 }),
+                Tuple.Create(MIL.M_FIXED + MIL.M_LESS_OR_EQUAL, new[] { 1, 1, 1, 0, 0 }),
+            };
+            foreach (var e in expected)
+            {
+                MIL.MimBinarize(src, dst, e.Item1, 128, MIL.M_NULL);
+                Assert.Equal(e.Item2, Values(dst));
+            }
+            int sum;
+            double mean, min, max;
+            aoiProcess.GetImageSum(dst, out sum);
+            aoiProcess.GetImageMaskMean(src, dst, out mean);
+            aoiProcess.GetImageMaskMinMax(src, dst, out min, out max);
+            Assert.Equal(new double[] { 3, 355 / 3.0, 100, 128 }, new[] { sum, mean, min, max });
+            MIL.MbufClear(dst, 0);
+            aoiProcess.GetImageMaskMinMax(src, dst, out min, out max);
+            Assert.Equal(new double[] { 0, 0 }, new[] { min, max });
+
+            MIL_ID modes = Row(10, 10, 12, 200, 210, 205);
+            int t = aoiProcess.DoMilAutoBinarize(modes);
+            Assert.InRange(t, 12, 199);
+            MIL.MbufFree(modes);
+            MIL.MbufFree(dst);
+            MIL.MbufFree(src);
+        }
+
+        /// <summary>
+        /// Morphology repeats a 3x3 square with the window clipped at the border (masks do not erode
+        /// from the image edge); arithmetic on masks; thinning leaves a one-pixel line.
+        /// </summary>
+        [Fact]
+        public void MorphologyArithmeticAndThinning()
+        {
+            MIL_ID m = MilBuffer.AllocImage1(new Size(9, 9));
+            MIL.MbufClear(m, 1);
+            MIL_ID hole = MilBuffer.AllocImage1(new Size(9, 9));
+            MIL_ID dot = MilBuffer.AttachROI(hole, new Rectangle(4, 4, 1, 1));
+            MIL.MbufClear(dot, MIL.M_COLOR_WHITE);
+            MIL.MimArith(m, hole, m, MIL.M_SUB + MIL.M_SATURATION);
+            MIL.MimErode(m, m, 2, MIL.M_BINARY);
+            Assert.Equal(81 - 25, Values(m).Sum());
+            MIL.MimDilate(m, m, 1, MIL.M_BINARY);
+            Assert.Equal(81 - 9, Values(m).Sum());
+            MIL.MimArith(m, hole, m, MIL.M_OR);
+            MIL.MimArith(m, MIL.M_NULL, m, MIL.M_NOT);
+            Assert.Equal(8, Values(m).Sum());
+            MIL.MimOpen(m, m, 1, MIL.M_BINARY);
+            Assert.Equal(0, Values(m).Sum());
+
+            MIL_ID bar = MilBuffer.AttachROI(m, new Rectangle(1, 3, 7, 3));
+            MIL.MbufClear(bar, 1);
+            MIL.MimClose(m, m, 1, MIL.M_BINARY);
+            MIL.MimThin(m, m, -1, MIL.M_BINARY);
+            int[] v = Values(m);
+            for (int x = 0; x < 9; x++)
+                Assert.InRange(v[x] + v[9 + x] + v[18 + x] + v[27 + x] + v[36 + x] + v[45 + x] + v[54 + x] + v[63 + x] + v[72 + x], 0, 1);
+            Assert.InRange(v.Sum(), 5, 7);
+            foreach (MIL_ID id in new[] { bar, dot, hole, m })
+                MIL.MbufFree(id);
+        }
+
+        private static MIL_ID Row(params int[] values)
+        {
+            MIL_ID img = MilBuffer.AllocImage8(new Size(values.Length, 1));
+            var data = new MilImageData(img);
+            for (int i = 0; i < values.Length; i++)
+                Marshal.WriteByte(data.Scan0, i, (byte)values[i]);
+            return img;
+        }
+
         private static MIL_ID Gradient(int w, int h)
         {
             MIL_ID img = MilBuffer.AllocImage8(new Size(w, h));
