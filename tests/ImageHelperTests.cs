@@ -196,6 +196,80 @@ namespace AOIKernel.Tests
                 MIL.MbufFree(id);
         }
 
+        /// <summary>
+        /// Job 19: FillPolygon fills including the boundary pixels, later contours cut holes, fractional
+        /// and partly outside vertices are clipped, and a number colour reaches a 16-bit label image.
+        /// Dots round to the nearest pixel, shifted by the M_BOX_X/Y offset.
+        /// </summary>
+        [Fact]
+        public void FillPolygonIncludesTheBoundary()
+        {
+            MIL_ID m = MilBuffer.AllocImage1(new Size(12, 10));
+            Point[] outer = { new Point(2, 1), new Point(8, 1), new Point(8, 6), new Point(2, 6) };
+            Point[] hole = { new Point(4, 3), new Point(6, 3), new Point(6, 4), new Point(4, 4) };
+            aoiProcess.FillPolygon(m, outer, true);
+            Assert.Equal(7 * 6, Values(m).Sum());
+            aoiProcess.FillPolygon(m, new[] { outer, hole }, true);
+            Assert.Equal(7 * 6 - 3 * 2, Values(m).Sum());
+            Assert.Equal(new[] { 1, 0, 1 }, new[] { Pixel(m, 8, 6), Pixel(m, 5, 4), Pixel(m, 2, 1) });
+
+            MIL.MbufClear(m, 0);
+            aoiProcess.FillPolygon(m, new[] { new PointF(-3.5f, -2f), new PointF(5.2f, -2f), new PointF(-3.5f, 6.7f) }, MIL.M_COLOR_WHITE);
+            for (int y = 0; y < 10; y++)
+                for (int x = 0; x < 12; x++)
+                    if (x + y <= 3 || x + y >= 5)
+                        Assert.Equal(x + y <= 3 ? 1 : 0, Pixel(m, x, y));
+
+            MIL_ID label = MilBuffer.AllocImage16(new Size(12, 10));
+            aoiProcess.FillPolygon(label, outer, 300.0);
+            Assert.Equal(300, Pixel(label, 8, 6));
+
+            MIL.MbufClear(m, 0);
+            MIL.MgraDot((MIL_ID)MIL.M_DEFAULT, m, 3.4, 2.6);
+            MIL_ID gra = MIL.M_NULL;
+            MIL.MgraAlloc(MIL.M_DEFAULT_HOST, ref gra);
+            MIL.MgraControl(gra, MIL.M_BOX_X, 10);
+            MIL.MgraControl(gra, MIL.M_BOX_Y, 20);
+            MIL.MgraDot(gra, m, 12, 21);
+            MIL.MgraFree(gra);
+            Assert.Equal(new[] { 1, 1, 2 }, new[] { Pixel(m, 3, 3), Pixel(m, 2, 1), Values(m).Sum() });
+            MIL.MbufFree(label);
+            MIL.MbufFree(m);
+        }
+
+        /// <summary>
+        /// Job 19: on a dark-to-bright step at x = 10, GetImageProfile samples it pixel by pixel and
+        /// FindEdgeByIntensity puts the edge on the last dark pixel relative to the centre; a probe
+        /// leaving the image fails. Unit conversions round half away from zero.
+        /// </summary>
+        [Fact]
+        public unsafe void ProfileEdgeSearchAndUnits()
+        {
+            MIL_ID img = MilBuffer.AllocImage8(new Size(20, 5));
+            MIL.MbufClear(img, 200);
+            MIL_ID dark = MilBuffer.AttachROI(img, new Rectangle(0, 0, 10, 5));
+            MIL.MbufClear(dark, MIL.M_COLOR_BLACK);
+            var data = new MilImageData(img);
+            float[] profile = aoiProcess.GetImageProfile(data, new PointF(2, 2), new PointF(16, 2));
+            Assert.Equal(Enumerable.Repeat(0f, 8).Concat(Enumerable.Repeat(200f, 7)), profile);
+            int edge;
+            Assert.True(aoiProcess.FindEdgeByIntensity(data, new PointF(8, 2), new PointF(1, 0), out edge, aoiProcess.FindEdgeType.Black_to_White, 5, 2, 100));
+            Assert.Equal(1, edge);
+            Assert.False(aoiProcess.FindEdgeByIntensity(data, new PointF(1, 2), new PointF(1, 0), out edge, aoiProcess.FindEdgeType.Black_to_White, 5, 2, 100));
+            MIL.MbufFree(dark);
+            MIL.MbufFree(img);
+
+            aoiProcess.ResolutionXMM = 0.005;
+            aoiProcess.ResolutionYMM = 0.004;
+            Assert.Equal(new double[] { 60, 200, 13, 2.4 }, new[] { aoiProcess.pixel_to_um_length(12), aoiProcess.pixel_to_um_area(10),
+                aoiProcess.ratio_to_percentage(0.125), aoiProcess.pixel_to_um_length_inv(12) });
+        }
+
+        private static int Pixel(MIL_ID img, int x, int y)
+        {
+            return aoiProcess.GetImage8Value(img, new Point(x, y));
+        }
+
         private static MIL_ID Row(params int[] values)
         {
             MIL_ID img = MilBuffer.AllocImage8(new Size(values.Length, 1));
