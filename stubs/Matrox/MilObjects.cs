@@ -109,9 +109,11 @@ namespace Matrox.MatroxImagingLibrary
             long bytes = (long)buf.Pitch * height;
             buf.Data = Marshal.AllocHGlobal(new IntPtr(bytes));
             buf.Owned = true;
-            byte* p = (byte*)buf.Data;
-            for (long i = 0; i < bytes; i++)
+            ulong* p = (ulong*)buf.Data;
+            for (long i = 0; i < bytes / 8; i++)
                 p[i] = 0;
+            for (long i = bytes / 8 * 8; i < bytes; i++)
+                ((byte*)buf.Data)[i] = 0;
             return buf;
         }
 
