@@ -421,7 +421,10 @@ namespace AOIKernel
             if (PieceImage != null)
             {
                 string file3 = string.Format(@"{0}\ImagePiece.png", path);
-                PieceImage.Save(file3, ImageFormat.Png);
+                using (FileStream fs = File.Create(file3))
+                {
+                    PieceImage.Save(fs, ImageFormat.Png);
+                }
             }
 
             InspectParam.Save(string.Format(@"{0}\{1}", path, "aoiInspectParam.ini"));

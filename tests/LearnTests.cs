@@ -230,6 +230,7 @@ namespace AOIKernel.Tests
                 s.AppendLine(string.Join(" ", l.ID, pt(l.PointStart), pt(l.PointEnd), l.EndPointTypeStart, l.EndPointTypeEnd,
                     l.CheckWidth.ToString("F2"), l.CheckWidthStart.ToString("F2"), l.CheckWidthEnd.ToString("F2")));
             }
+            s.AppendLine(Convert.ToBase64String(Pixels(r.MILPieceImage8)));
             foreach (aoiPieceMatchItem m in r.PieceMatchItems)
             {
                 s.AppendLine(string.Join(" ", m.Index, m.PieceRoi, string.Join("/", m.ContoursList.Select(shapes)), Convert.ToBase64String(Pixels(m.MilMatchImage8))));
@@ -252,10 +253,7 @@ namespace AOIKernel.Tests
                 r.InspectParam.SearchRange = 40;
 
                 // As SetNewRecipe and SaveRecipe: the CAM folder is copied into the recipe folder, then saved.
-                // ImagePiece.png is left out: Save hands its '\' path to System.Drawing, which on Mono writes the file
-                // beside the recipe folder (named "Sample\ImagePiece.png"), so Load does not find it. The '/' path keeps
-                // that stray file inside the test folder.
-                string path = dir.Path + "/Recipe/Sample";
+                string path = dir.File("Recipe\\Sample");
                 FileSystem.CopyDirectory(dir.File("CAM\\Sample"), path);
                 Assert.True(r.Save(path, false));
                 aoiRecipe back = new aoiRecipe();
