@@ -27,7 +27,7 @@ namespace mjAutomationTools
     /// along the scan, as the kernel's resolutions), SimImage (an 8-bit grey image file, relative to
     /// the machine file), SimOriginXMM and SimOriginYMM (the axis position of its pixel 0,0) and
     /// SimBackground (the grey outside it). In line-trigger mode, Live(n) arms it for n frames of the
-    /// next ScanMove: frame k is cut at column (X - SimOriginXMM) / PixelSizeXMM and row
+    /// next ScanMove at the present X: frame k is cut at column (X - SimOriginXMM) / PixelSizeXMM and row
     /// (TriggerPosition - SimOriginYMM) / LinePitchMM + k * FrameHeight, and is delivered once its
     /// last line has passed, in order, on the camera's own thread.
     /// </summary>
@@ -50,6 +50,7 @@ namespace mjAutomationTools
         private int m_image_height;
         private mjAcquisitionTriggerMode m_trigger_mode = mjAcquisitionTriggerMode.Internal;
         private int m_armed_serial = -1;
+        private int m_col0;
         private int m_frames_left;
         private int m_frames_sent;
         private int m_image_id;
@@ -102,6 +103,7 @@ namespace mjAutomationTools
 
                 double trigger_mm, passed_mm;
                 m_armed_serial = m_axis_y.GetScan(out trigger_mm, out passed_mm);
+                m_col0 = (int)Math.Round((m_axis_x.PositionMM - m_origin_x_mm) / m_pixel_x_mm);
                 m_frames_left = frame_count;
                 m_frames_sent = 0;
             }
@@ -164,14 +166,13 @@ namespace mjAutomationTools
                     return false;
                 }
 
-                int col0 = (int)Math.Round((m_axis_x.PositionMM - m_origin_x_mm) / m_pixel_x_mm);
                 int row0 = (int)Math.Round((trigger_mm - m_origin_y_mm) / m_line_mm) + m_frames_sent * m_height;
                 for (int r = 0; r < m_height; r++)
                 {
                     int y = row0 + r;
                     for (int c = 0; c < m_width; c++)
                     {
-                        int x = col0 + c;
+                        int x = m_col0 + c;
                         bool inside = y >= 0 && y < m_image_height && x >= 0 && x < m_image_width;
                         m_frame[r * m_width + c] = inside ? m_image[y * m_image_width + x] : m_background;
                     }
