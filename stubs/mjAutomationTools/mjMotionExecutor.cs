@@ -77,10 +77,14 @@ namespace mjAutomationTools
 
         /// <summary>
         /// Reads the machine file, builds the devices, lets the derived class map them, and starts
-        /// the executor thread.
+        /// the executor thread. A second call starts afresh.
         /// </summary>
         public virtual bool Initial(string setting_file)
         {
+            Stop();
+            m_motion_axes.Clear();
+            m_cameras.Clear();
+            m_lighting_channels.Clear();
             if (!File.Exists(setting_file))
             {
                 LastError = string.Format("lose machine file {0}!!", setting_file);
@@ -129,7 +133,15 @@ namespace mjAutomationTools
                 camera.Open();
             }
 
-            m_state = mjMotionExecuteState.Ready;
+            lock (m_queue)
+            {
+                m_current = null;
+                m_queue.Clear();
+                m_is_closed = false;
+                m_is_error = false;
+                m_state = mjMotionExecuteState.Ready;
+            }
+
             m_is_running = true;
             m_thread = new Thread(ThreadExecute);
             m_thread.Name = "mjMotionExecutor";
@@ -165,17 +177,7 @@ namespace mjAutomationTools
         /// </summary>
         public virtual void Cloae()
         {
-            m_is_running = false;
-            if (m_thread != null && m_thread != Thread.CurrentThread)
-            {
-                m_thread.Join();
-            }
-
-            foreach (mjCamera camera in m_cameras)
-            {
-                camera.Close();
-            }
-
+            Stop();
             lock (m_queue)
             {
                 if (m_current != null)
@@ -256,6 +258,23 @@ namespace mjAutomationTools
                 catch (IOException)
                 {
                 }
+            }
+        }
+
+        /// <summary>
+        /// Stops the executor thread and the cameras.
+        /// </summary>
+        private void Stop()
+        {
+            m_is_running = false;
+            if (m_thread != null && m_thread != Thread.CurrentThread)
+            {
+                m_thread.Join();
+            }
+
+            foreach (mjCamera camera in m_cameras)
+            {
+                camera.Close();
             }
         }
 
