@@ -49,7 +49,7 @@ namespace AOIKernel.Tests
         }
 
         [Fact]
-        public void InitialFailsOnAMissingFileAndOnTheOnlineKernel()
+        public void InitialFailsOnAMissingFileAndOnTheOnlineKernelAndStartsAgain()
         {
             using (WorkerRig rig = new WorkerRig(kernel_online: "1"))
             {
@@ -57,6 +57,9 @@ namespace AOIKernel.Tests
                 Assert.Equal("lose setup file!!", rig.Worker.LastError);
                 Assert.False(rig.Worker.Initial(rig.SettingFile));
                 Assert.Equal("MIL license error!", rig.Worker.LastError);
+
+                rig.Write("setting.ini", File.ReadAllText(rig.SettingFile).Replace("Online=1", "Online=0"));
+                rig.Open();
             }
         }
 
