@@ -214,10 +214,9 @@ namespace AOIKernel.Tests
 
                 w.RunProcedureAutorun(7);
                 WorkerRig.Until(() => rig.Out(13), "unload request");
-                w.SensorUnloadDone.SetActive(true);
-                WorkerRig.Until(() => !rig.Out(13), "unload handed over");
-                w.IsAutorunPause = true;
+                // A stop asked for during the unload ends the run as soon as the unload is done.
                 w.IsStopAutorun = true;
+                w.SensorUnloadDone.SetActive(true);
 
                 Assert.True(finished.WaitOne(10000));
                 Assert.Equal("出料完成", w.AutorunMessage);

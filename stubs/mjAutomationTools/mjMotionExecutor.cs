@@ -4,12 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using mjUtility.IniF;
-
-// The tests read the executor state and the axis positions, which the project does not use.
-[assembly: InternalsVisibleTo("AOIKernel.Tests")]
 
 namespace mjAutomationTools
 {
