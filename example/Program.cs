@@ -11,26 +11,10 @@ namespace Example
 {
     internal static class Program
     {
-        /// <summary>
-        /// The worker, with a wait for the executor to finish its procedures, as the GUI watches it.
-        /// </summary>
-        private sealed class Worker : aoiWorker
-        {
-            internal string Wait()
-            {
-                while (m_state != mjMotionExecuteState.Ready)
-                {
-                    Thread.Sleep(5);
-                }
-
-                return IsError ? "error: " + LastError : "done";
-            }
-        }
-
         private static int Main(string[] args)
         {
             string setting = args.Length > 0 ? args[0] : "./setting/aoiSetting.ini";
-            Worker worker = new Worker();
+            aoiWorker worker = new aoiWorker();
             bool is_done = worker.Initial(setting);
             Console.WriteLine("Initial({0}): {1}", setting, Result(is_done, worker.LastError));
             if (!is_done)
@@ -39,7 +23,7 @@ namespace Example
             }
 
             worker.RunProcedureHome();
-            Console.WriteLine("Home: {0}", worker.Wait());
+            Console.WriteLine("Home: {0}", Wait(worker));
 
             aoiRecipe recipe = worker.Recipe;
             is_done = worker.SetNewRecipe("Sample", "Sample", 8, 6, 1);
@@ -66,15 +50,28 @@ namespace Example
             int frames = 0;
             worker.CaptureDone += (sender, e) => Interlocked.Increment(ref frames);
             worker.RunProcedureScan();
-            string scan = worker.Wait();
+            string scan = Wait(worker);
             Console.WriteLine("Scan: {0}; {1} frames of {2}", scan, frames, recipe.FrameNumX * recipe.FrameNumY);
 
             worker.RunProcedurePark();
-            Console.WriteLine("Park: {0}", worker.Wait());
+            Console.WriteLine("Park: {0}", Wait(worker));
 
             worker.Cloae();
             Console.WriteLine("Cloae: done");
             return 0;
+        }
+
+        /// <summary>
+        /// Waits for the executor to finish its procedure, as the GUI watches it.
+        /// </summary>
+        private static string Wait(aoiWorker worker)
+        {
+            while (worker.State != mjMotionExecuteState.Ready)
+            {
+                Thread.Sleep(5);
+            }
+
+            return worker.IsError ? "error: " + worker.LastError : "done";
         }
 
         private static string Result(bool is_done, string error)

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Xunit;
+
+// aoiKernel.Initial sets the static aoiProcess resolutions, which several tests set and read: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AOIKernel.Tests
 {

@@ -9,19 +9,9 @@ using Xunit;
 namespace AOIKernel.Tests
 {
     /// <summary>
-    /// aoiWorker.Initial sets the static aoiProcess resolutions, which other tests set and read; these
-    /// tests run alone, after the others.
-    /// </summary>
-    [CollectionDefinition("WorkerRecipe", DisableParallelization = true)]
-    public class WorkerRecipeCollection
-    {
-    }
-
-    /// <summary>
     /// Recipe, production and parameter jobs (8-11, 16, 17) through aoiWorker, on WorkerRig's settings
     /// turned to 1024 x 512 frames at 0.01 mm, the resolution of the CamSample folder CAM\Sample.
     /// </summary>
-    [Collection("WorkerRecipe")]
     public class WorkerRecipeTests
     {
         private static WorkerRig Rig()

@@ -43,7 +43,10 @@ namespace mjAutomationTools
 
         internal mjSimClock Clock { get; } = new mjSimClock();
 
-        internal mjMotionExecuteState State
+        /// <summary>
+        /// Ready when no procedure runs; the caller waits on it for a procedure to end.
+        /// </summary>
+        public mjMotionExecuteState State
         {
             get { return m_state; }
         }
