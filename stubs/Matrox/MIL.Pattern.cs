@@ -6,10 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 
-// Stubs.csproj's <InternalsVisibleTo> property generates no attribute with this SDK (only the item form does); until it is
-// changed to the item form, this grants the tests the access the project intends.
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AOIKernel.Tests")]
-
 namespace Matrox.MatroxImagingLibrary
 {
     public static partial class MIL
