@@ -31,7 +31,7 @@ namespace AOIKernel.Tests
         /// <summary>
         /// The SetNewRecipe chain: InitialRecipe, InitialCAMData, InitialInspectParam (no file: defaults), LearnRecipe.
         /// </summary>
-        private static aoiKernel Learn(TestFolder dir, Action<aoiProcessParam> tune = null)
+        internal static aoiKernel Learn(TestFolder dir, Action<aoiProcessParam> tune = null)
         {
             aoiKernel kernel = Kernel(dir);
             if (tune != null) tune(kernel.ProcParam);
