@@ -100,6 +100,25 @@ namespace AOIKernel.Tests
             return string.Format("{0}_Circuit={1} {0}_Base={2} {0}_Edge={3} {0}_LineWidth={4} {0}_LineDist={5} {0}_Short=0", prefix, circuit, base_, edge, width, dist);
         }
 
+        /// <summary>
+        /// The expected Inspect.vrs (with its byte order mark) for a panel id, result and defect lines.
+        /// </summary>
+        private static string Vrs(int pnl_id, string result, params string[] defects)
+        {
+            return "\uFEFF" + defects.Length + "\r\n0.0\r\n" + pnl_id + " 0 0 0 0\r\n\r\n[general]\r\nversion=1.0.0.0\r\nstatus=\r\ncreated_by=Unknown\r\n"
+                + "number_of_defects=" + defects.Length + "\r\ndefects_to_pcbs=\r\ntransformation=\r\nscan_area=0 0 800 600\r\nalign=\r\nmargin=\r\n"
+                + "calib_coordinates=\r\nshift=\r\ntarget1=\r\ntarget1_online=\r\ntarget2=\r\ntarget2_online=\r\nalign_shift=\r\npanel_result=" + result
+                + "\r\n\r\n[defects]\r\n" + string.Concat(defects.Select(d => d + "\r\n"));
+        }
+
+        /// <summary>
+        /// Inspect.vrs as text, byte order mark kept, line ends as CRLF (the writer uses the platform's).
+        /// </summary>
+        private static string ReadVrs(TestFolder dir)
+        {
+            return Encoding.UTF8.GetString(File.ReadAllBytes(dir.File("Result\\Inspect.vrs"))).Replace("\r\n", "\n").Replace("\n", "\r\n");
+        }
+
         private static IniFile Dft(TestFolder dir)
         {
             IniFile ini = new IniFile();
@@ -122,11 +141,66 @@ namespace AOIKernel.Tests
                 Assert.Equal("PieceID=3 PieceXID=1 PieceYID=1 IsAlarm=False IsAlign=False DefectNum=0 " + Counts("DefectNum", 0, 0, 0, 0, 0), Keys(dft, "PCS3"));
                 Assert.Equal("", Keys(dft, "D0"));
 
-                Assert.Equal("\uFEFF0\r\n0.0\r\n7 0 0 0 0\r\n\r\n[general]\r\nversion=1.0.0.0\r\nstatus=\r\ncreated_by=Unknown\r\nnumber_of_defects=0\r\n"
-                    + "defects_to_pcbs=\r\ntransformation=\r\nscan_area=0 0 800 600\r\nalign=\r\nmargin=\r\ncalib_coordinates=\r\nshift=\r\ntarget1=\r\n"
-                    + "target1_online=\r\ntarget2=\r\ntarget2_online=\r\nalign_shift=\r\npanel_result=OK\r\n\r\n[defects]\r\n",
-                    Encoding.UTF8.GetString(File.ReadAllBytes(dir.File("Result\\Inspect.vrs"))).Replace("\r\n", "\n").Replace("\n", "\r\n"));
+                Assert.Equal(Vrs(7, "OK"), ReadVrs(dir));
                 Assert.Equal("DefectType,1,2\r\n1,0,0\r\n2,0,0\r\n", File.ReadAllText(dir.File("Result\\PieceResult.csv")));
+            }
+        }
+
+        /// <summary>
+        /// Four defects (the merged group counts per member) over a piece total threshold of 3: NG. Counts per
+        /// type and piece, one D section and one VRS line per member, the pieces' type ids in the CSV grid,
+        /// and the images of the defects that have them (mask inverted).
+        /// </summary>
+        [Fact]
+        public void DumpResult_Defects_CountedPerTypeAndPieceAndNg()
+        {
+            using (TestFolder dir = new TestFolder())
+            {
+                aoiKernel kernel = Prepared(dir, false);
+                aoiProcessPanel panel = kernel.ProcPanel;
+                panel.InspectParam.PieceTotalDefectThd = 3;
+                AddDefects(panel);
+                panel.UpdateResult();
+                kernel.DumpResult(dir.File("Result"), 7);
+
+                IniFile dft = Dft(dir);
+                Assert.Equal("Version=1.0.0.0 Creater=Unknown ResolutionXMM=0.01 ResolutionYMM=0.01 IsPanelAlign=False IsPanelAlarm=False PieceNumber=4 DefectNumTotal=4 "
+                    + Counts("DefectNumTotal", 1, 1, 1, 1, 0) + " PanelResult=NG", Keys(dft, "Info"));
+                Assert.Equal(new[] { 1, 2, 0, 1 }, Enumerable.Range(0, 4).Select(i => dft["PCS" + i]["DefectNum"].ValueInt32));
+                Assert.Equal("PieceID=1 PieceXID=1 PieceYID=0 IsAlarm=False IsAlign=False DefectNum=2 " + Counts("DefectNum", 0, 1, 0, 1, 0), Keys(dft, "PCS1"));
+
+                List<aoiDefectItem> members = ((aoiDefectItemMerge)panel.DefectList[1]).DefectItemList;
+                Assert.Equal("StripID=0 PieceID=0 StripPieceID=0 StripDefectRoi=207,125,6,4 PanelDefectRoi=207,125,6,4 PieceDefectRoi=20,25,6,4 "
+                    + "StripPolygon=207,125;212,125;212,128 IsMergeDefect=False DefectType=1 DefectDispType=1 DefectInfo=" + panel.DefectList[0].DefectInfo
+                    + " DCDefectType=2 DefectArea=40", Keys(dft, "D0"));
+                Assert.StartsWith("线路异物 [面积:", panel.DefectList[0].DefectInfo);
+                Assert.Equal("StripID=0 PieceID=1 StripPieceID=1 StripDefectRoi=687,120,5,20 PanelDefectRoi=687,120,5,20 PieceDefectRoi=150,20,5,20 "
+                    + "IsMergeDefect=False DefectType=8 DefectDispType=64 DefectInfo=" + members[0].DefectInfo
+                    + " LineDefectType=4 DefectLength=3 MinDiffRatio=0 MaxDiffRatio=0 MinFillRatio=0", Keys(dft, "D1"));
+                Assert.Equal("StripID=0 PieceID=1 StripPieceID=1 StripDefectRoi=695,145,3,3 PanelDefectRoi=695,145,3,3 PieceDefectRoi=158,45,3,3 "
+                    + "IsMergeDefect=False DefectType=2 DefectDispType=2 DefectInfo=" + members[1].DefectInfo + " DCDefectType=1 DefectArea=9", Keys(dft, "D2"));
+                Assert.Equal("StripID=0 PieceID=3 StripPieceID=3 StripDefectRoi=577,497,8,6 PanelDefectRoi=577,497,8,6 PieceDefectRoi=40,147,8,6 "
+                    + "IsMergeDefect=False DefectType=4 DefectDispType=4 DefectInfo=" + panel.DefectList[2].DefectInfo
+                    + " EdgeDefectType=1 EdgeType=2 DefectLength=4 DefectArea=12", Keys(dft, "D3"));
+                Assert.Equal("", Keys(dft, "D4"));
+
+                Assert.Equal(Vrs(7, "NG", "207 125 0 1", "687 120 1 8", "695 145 1 2", "577 497 3 4"), ReadVrs(dir));
+                Assert.Equal("DefectType,1,2\r\n1,1,2_8\r\n2,0,4\r\n", File.ReadAllText(dir.File("Result\\PieceResult.csv")));
+
+                // The images: D0's mask (inverted, as BMP) and crop, D2's crop, D3's crop.
+                Assert.Equal(new[] { "0_img.tiff", "0_mask.tiff", "2_img.tiff", "3_img.tiff" },
+                    Directory.GetFiles(dir.Path + "/Result", "*.tiff").Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+                using (FileStream fs = File.OpenRead(dir.File("Result\\0_mask.tiff")))
+                using (Bitmap mask = new Bitmap(fs))
+                {
+                    Assert.Equal(new Size(6, 4), mask.Size);
+                    Assert.Equal(new[] { 255, 0, 0, 255 }, new[] { 0, 1, 2, 3 }.Select(x => (int)mask.GetPixel(x, 1).R));
+                }
+                MIL_ID img = MilBuffer.AllocImage8(MilBuffer.GetImageFileSize(dir.File("Result\\3_img.tiff")));
+                MIL.MbufLoad(dir.File("Result\\3_img.tiff"), img);
+                Assert.Equal(new Size(8, 6), MilBuffer.GetImageSize(img));
+                Assert.Equal(200, aoiProcess.GetImage8Value(img, new Point(7, 5)));
+                MIL.MbufFree(img);
             }
         }
     }
