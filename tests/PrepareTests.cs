@@ -119,6 +119,11 @@ namespace AOIKernel.Tests
             return Encoding.UTF8.GetString(File.ReadAllBytes(dir.File("Result\\Inspect.vrs"))).Replace("\r\n", "\n").Replace("\n", "\r\n");
         }
 
+        private static string[] Images(TestFolder dir)
+        {
+            return Directory.GetFiles(dir.Path + "/Result", "*.tiff").Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+        }
+
         private static IniFile Dft(TestFolder dir)
         {
             IniFile ini = new IniFile();
@@ -188,8 +193,7 @@ namespace AOIKernel.Tests
                 Assert.Equal("DefectType,1,2\r\n1,1,2_8\r\n2,0,4\r\n", File.ReadAllText(dir.File("Result\\PieceResult.csv")));
 
                 // The images: D0's mask (inverted, as BMP) and crop, D2's crop, D3's crop.
-                Assert.Equal(new[] { "0_img.tiff", "0_mask.tiff", "2_img.tiff", "3_img.tiff" },
-                    Directory.GetFiles(dir.Path + "/Result", "*.tiff").Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+                Assert.Equal(new[] { "0_img.tiff", "0_mask.tiff", "2_img.tiff", "3_img.tiff" }, Images(dir));
                 using (FileStream fs = File.OpenRead(dir.File("Result\\0_mask.tiff")))
                 using (Bitmap mask = new Bitmap(fs))
                 {
@@ -201,6 +205,40 @@ namespace AOIKernel.Tests
                 Assert.Equal(new Size(8, 6), MilBuffer.GetImageSize(img));
                 Assert.Equal(200, aoiProcess.GetImage8Value(img, new Point(7, 5)));
                 MIL.MbufFree(img);
+            }
+        }
+
+        /// <summary>
+        /// NG only above PieceTotalDefectThd; a piece at PieceAlarmDefectThd is in alarm and its defects lose
+        /// their images; a panel at PanelAlarmDefectThd loses all, and a new dump empties the folder first.
+        /// </summary>
+        [Fact]
+        public void DumpResult_Alarms_ImagesOnlyOfDefectsOutsideAlarm()
+        {
+            using (TestFolder dir = new TestFolder())
+            {
+                aoiKernel kernel = Prepared(dir, false);
+                aoiProcessPanel panel = kernel.ProcPanel;
+                panel.InspectParam.PieceTotalDefectThd = 4;
+                panel.InspectParam.PieceAlarmDefectThd = 2;
+                AddDefects(panel);
+                panel.UpdateResult();
+                kernel.DumpResult(dir.File("Result"), 1);
+                IniFile dft = Dft(dir);
+                Assert.Equal("OK False", dft["Info"]["PanelResult"].Value + " " + dft["Info"]["IsPanelAlarm"].Value);
+                Assert.Equal(new[] { false, true, false, false }, Enumerable.Range(0, 4).Select(i => dft["PCS" + i]["IsAlarm"].ValueBoolean));
+                Assert.Equal(new[] { "0_img.tiff", "0_mask.tiff", "3_img.tiff" }, Images(dir));
+
+                // Preparing again drops the defects; the same ones again reach the panel alarm threshold.
+                aoiPrepare.PrepareRecipe(kernel.Recipe, panel);
+                Assert.Empty(panel.DefectList);
+                panel.InspectParam.PanelAlarmDefectThd = 4;
+                AddDefects(panel);
+                panel.UpdateResult();
+                kernel.DumpResult(dir.File("Result"), 1);
+                dft = Dft(dir);
+                Assert.Equal("4 True", dft["Info"]["DefectNumTotal"].Value + " " + dft["Info"]["IsPanelAlarm"].Value);
+                Assert.Empty(Images(dir));
             }
         }
     }
