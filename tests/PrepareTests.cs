@@ -131,6 +131,124 @@ namespace AOIKernel.Tests
             return ini;
         }
 
+        /// <summary>
+        /// The best find of a strip piece's model as ProcessPiece searches it: around the match ROI placed on
+        /// the piece, grown by SearchRange and kept inside the piece's search ROI. Gives centre x, y and score.
+        /// </summary>
+        private static double[] Find(MIL_ID strip, aoiProcessStripPieceItem pcs, aoiProcessMatchItem match, double range)
+        {
+            Rectangle area = match.Roi;
+            area.Offset(pcs.StripPieceRoi.Location);
+            area.Inflate((int)range, (int)range);
+            area = Rectangle.Intersect(area, pcs.StripPieceSearchRoi);
+            MIL_ID result = MIL.M_NULL;
+            MIL.MpatAllocResult(MIL.M_DEFAULT_HOST, MIL.M_DEFAULT, ref result);
+            MIL.MpatSetPosition(match.MILAlignModel, area.X, area.Y, area.Width, area.Height);
+            MIL.MpatFindModel(strip, match.MILAlignModel, result);
+            int n = (int)MIL.MpatGetNumber(result, MIL.M_NULL);
+            double[] x = new double[n], y = new double[n], score = new double[n];
+            MIL.MpatGetResult(result, MIL.M_POSITION_X, x);
+            MIL.MpatGetResult(result, MIL.M_POSITION_Y, y);
+            MIL.MpatGetResult(result, MIL.M_SCORE, score);
+            MIL.MpatFree(result);
+            Assert.NotEqual(0, n);
+            int best = Array.IndexOf(score, score.Max());
+            return new[] { x[best], y[best], score[best] };
+        }
+
+        [Fact]
+        public void PrepareRecipe_BuildsPiecesStripsRoisAndModelsThatFindTheirFiducials()
+        {
+            using (TestFolder dir = new TestFolder())
+            {
+                aoiKernel kernel = Prepared(dir, true);
+                aoiRecipe r = kernel.Recipe;
+                aoiProcessPanel panel = kernel.ProcPanel;
+                Assert.Same(r, panel.Recipe);
+                Assert.Same(r.InspectParam, panel.InspectParam);
+                Assert.Equal(new[] { "0:0,0", "1:1,0", "2:0,1", "3:1,1" }, panel.PieceAry.Select(p => p.PieceID + ":" + p.PieceXID + "," + p.PieceYID));
+                aoiProcessStripItem strip = Assert.Single(panel.StripAry);
+                Assert.Equal(panel.PieceList, strip.StripPieceAry);
+                Point[] at = { new Point(187, 100), new Point(537, 100), new Point(187, 350), new Point(537, 350) };
+                for (int i = 0; i < 4; i++)
+                {
+                    aoiProcessStripPieceItem pcs = panel.PieceList[i];
+                    Assert.Same(pcs, Assert.Single(panel.PieceAry[i].StripPieceList));
+                    Assert.Same(r.StripList[0].StripPieceAry[i], pcs.CamStripPieceItem);
+                    Assert.Equal(new[] { i, i, 0 }, new[] { pcs.PieceID, pcs.StripPieceID, pcs.FrameXID });
+                    Assert.Equal(new Rectangle(at[i], new Size(300, 200)), pcs.StripPieceRoi);
+                    Assert.Equal(pcs.StripPieceRoi, pcs.StripPieceMatchRoi);
+                    Assert.Equal(new Rectangle(at[i].X - 30, at[i].Y - 30, 360, 260), pcs.StripPieceSearchRoi);
+                    Assert.Equal(MatchRois, pcs.AlignModels.Select(m => m.Roi));
+                    Assert.Equal(new[] { 0, 1, 2 }, pcs.AlignModels.Select(m => m.Index));
+                    // The whole piece is its region: every edge, width and spacing item; the pad's four edges.
+                    Assert.Equal(r.PieceEdgeItems, pcs.EdgeItems.Select(e => e.EdgeItem));
+                    Assert.Equal(new[] { r.PieceLineWidthItems.Count, r.PieceLineDistItems.Count }, new[] { pcs.LineWidthItems.Count, pcs.LineDistItems.Count });
+                    aoiProcessPadItem pad = Assert.Single(pcs.PadItems);
+                    Assert.Equal(new[] { 2, 2, 2, 2, 2 }, pad.EdgeItems.Select(e => e.EdgeItem.PadID).Concat(new[] { pad.PadID }));
+                }
+                Assert.Equal(12, panel.PieceList.SelectMany(p => p.AlignModels).Select(m => m.MILAlignModel).Where(m => m != MIL.M_NULL).Distinct().Count());
+
+                // A scan of the panel (copper dark) lying 4 px right and 3 px up: the pad and disc models of the
+                // last piece find their fiducials there.
+                MIL_ID scan = MilBuffer.AllocImage8(new Size(1024, 1024));
+                MIL.MbufClear(scan, 255);
+                foreach (aoiProcessStripPieceItem pcs in panel.PieceList)
+                {
+                    MIL_ID piece = MilBuffer.AttachROI(scan, new Rectangle(pcs.StripPieceRoi.X + 4, pcs.StripPieceRoi.Y - 3, 300, 200));
+                    MIL.MimArith(r.MILPieceImage8, MIL.M_NULL, piece, MIL.M_NOT);
+                    MIL.MbufFree(piece);
+                }
+                aoiProcessStripPieceItem last = panel.PieceList[3];
+                double[] pad_at = Find(scan, last, last.AlignModels[0], 30), disc_at = Find(scan, last, last.AlignModels[1], 30);
+                MIL.MbufFree(scan);
+                Assert.Equal(new double[] { 537 + 4 + 70, 350 - 3 + 165 }, pad_at.Take(2));
+                Assert.Equal(new double[] { 537 + 4 + 230, 350 - 3 + 165 }, disc_at.Take(2));
+                Assert.True(pad_at[2] > 99 && disc_at[2] > 99);
+            }
+        }
+
+        /// <summary>
+        /// With each column split into two strips, a piece gets one strip piece per strip. A match item goes to
+        /// the strip pieces whose full region holds it wholly; edge and line items to those whose region holds
+        /// either end (the long line sides to both halves, the pad only to the left one). Preparing again
+        /// starts from scratch.
+        /// </summary>
+        [Fact]
+        public void PrepareRecipe_SplitStrips_ItemsGoToTheRegionsThatHoldThem()
+        {
+            using (TestFolder dir = new TestFolder())
+            {
+                aoiKernel kernel = Prepared(dir, true);
+                aoiRecipe r = kernel.Recipe;
+                aoiProcessPanel panel = kernel.ProcPanel;
+                aoiProcessStripPieceItem old = panel.PieceList[0];
+                MIL_ID old_model = old.AlignModels[0].MILAlignModel;
+                r.FrameSize = new Size(320, 512);
+                Assert.True(aoiLearn.LearnStrip(r, kernel.ProcParam));
+                aoiPrepare.PrepareRecipe(r, panel);
+
+                Assert.Empty(old.AlignModels);
+                Assert.ThrowsAny<Exception>(() => MIL.MpatSetAcceptance(old_model, 70));
+                Assert.Equal(4, panel.StripAry.Length);
+                Assert.Equal(Enumerable.Range(0, 8), panel.PieceList.Select(p => p.StripPieceID));
+                Assert.Equal(new[] { 0, 2 }, panel.PieceAry[0].StripPieceList.Select(p => p.StripPieceID));
+                aoiProcessStripPieceItem left = panel.PieceAry[0].StripPieceList[0], right = panel.PieceAry[0].StripPieceList[1];
+                Assert.Equal(new[] { 0, 1 }, new[] { left.FrameXID, right.FrameXID });
+                Assert.Equal(new Rectangle(-95, 70, 360, 260), right.StripPieceSearchRoi);
+
+                Assert.Equal(new[] { 0, 2 }, left.AlignModels.Select(m => m.Index));
+                Assert.Equal(new[] { 1 }, right.AlignModels.Select(m => m.Index));
+                Assert.Equal(r.PieceEdgeItems, left.EdgeItems.Select(e => e.EdgeItem));
+                Assert.Equal(r.PieceEdgeItems.Where(e => e.PadID < 0), right.EdgeItems.Select(e => e.EdgeItem));
+                Assert.Single(left.PadItems);
+                Assert.Empty(right.PadItems);
+                Assert.Equal(r.PieceLineWidthItems.Count, left.LineWidthItems.Count);
+                Assert.Equal(r.PieceLineWidthItems.Where(l => l.PointStart.X > 200 || l.PointEnd.X > 200), right.LineWidthItems.Select(l => l.LineCheckItem));
+                Assert.Equal(r.PieceLineDistItems.Where(l => l.PointStart.X > 200 || l.PointEnd.X > 200), right.LineDistItems.Select(l => l.LineCheckItem));
+            }
+        }
+
         [Fact]
         public void DumpResult_CleanPanel_OkWithZeroCounts()
         {
