@@ -25,8 +25,9 @@ namespace Matrox.MatroxImagingLibrary
             int bits = CheckBits(Type);
             if ((ControlFlag & M_HOST_ADDRESS) == 0 || DataPtr == 0 || SizeX <= 0 || SizeY <= 0 || Pitch < SizeX)
                 throw new ArgumentException("MIL: MbufCreate2d needs a host address, a size and a pitch of at least the width");
-            int bpp = bits == 16 ? 2 : (bits == 24 ? 3 : 1);
-            BufIdPtr = MilObjects.Add(MilBuf.Alias(new IntPtr((long)DataPtr), (int)SizeX, (int)SizeY, bits, (int)Pitch * bpp));
+            MilBuf buf = MilBuf.Alias(new IntPtr((long)DataPtr), (int)SizeX, (int)SizeY, bits, 0);
+            buf.Pitch = (int)Pitch * buf.BytesPerPixel;
+            BufIdPtr = MilObjects.Add(buf);
         }
 
         private static int CheckBits(long type)
