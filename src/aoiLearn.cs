@@ -93,6 +93,7 @@ namespace AOIKernel
             }
             if (base_id == -1)
             {
+                if (is_debug) MIL.MbufFree(mil_pcs_debug_img24);
                 return false;
             }
 
@@ -1225,7 +1226,7 @@ namespace AOIKernel
                         // part of the piece inside it becomes the full ROI, converted to piece
                         // coordinates.
                         pcs_full_roi.Inflate(-proc_param.PanelSearchRange, -proc_param.PanelSearchRange);
-                        Rectangle real_pcs_full_roi = new Rectangle(pcs_item.PanelPieceRoi.X, pcs_item.PanelPieceRoi.Y, recipe.PieceWidth, recipe.PieceHeight);
+                        Rectangle real_pcs_full_roi = pcs_item.PanelPieceRoi;
 
                         real_pcs_full_roi = Rectangle.Intersect(real_pcs_full_roi, pcs_full_roi);
                         real_pcs_full_roi.Offset(-pcs_item.PanelPieceRoi.X, -pcs_item.PanelPieceRoi.Y);
@@ -1292,10 +1293,10 @@ namespace AOIKernel
                 float[] line_profile2 = null;
                 line_profile = aoiProcess.GetImageProfile(mil_pcs_img8_data, pt1, pt2);
                 line_profile2 = aoiProcess.GetImageProfile(mil_pcs_img8_data, pt3, pt4);
-                // If no edge is found, a side defaults to the distance of the last profile sample,
-                // which equals a hit at the final index.
-                double pos1 = line_profile.Length + start_dist - 2;
-                double pos2 = line_profile2.Length + start_dist - 2;
+                // A side that finds no edge keeps minus infinity, so the width comes back below 0
+                // and the caller rejects the sample.
+                double pos1 = double.NegativeInfinity;
+                double pos2 = double.NegativeInfinity;
 
                 for (int j = 0; j < line_profile.Length; j++)
                 {

@@ -142,6 +142,20 @@ namespace AOIKernel.Tests
             }
         }
 
+        /// <summary>
+        /// Issue 11: a width sample that meets no edge within half of LineWidthMaxWidth on a side is rejected.
+        /// With a limit of 20 px the 20 px lines end just past the 10 px probed from their centre lines, so no
+        /// width check is learned.
+        /// </summary>
+        [Fact]
+        public void LearnRecipe_WidthSampleWithoutAnEdgeIsRejected()
+        {
+            using (TestFolder dir = new TestFolder())
+            {
+                Assert.Empty(Learn(dir, p => p.LineWidthMaxWidth = 20).Recipe.PieceLineWidthItems);
+            }
+        }
+
         [Fact]
         public void LearnStrip_PacksColumnsIntoFrameWideStrips()
         {
@@ -170,6 +184,29 @@ namespace AOIKernel.Tests
                 Assert.Equal(new Rectangle(0, 0, 185, 200), first.PieceRegionRoi);
                 Assert.Equal(new Rectangle(115, 0, 185, 200), second.PieceRegionFullRoi);
                 Assert.Equal(new Rectangle(165, 0, 135, 200), second.PieceRegionRoi);
+            }
+        }
+
+        /// <summary>
+        /// Issue 11: a piece turned by 90 degrees takes its turned footprint (200 x 300 px) as its strip region.
+        /// </summary>
+        [Fact]
+        public void LearnStrip_TurnedPieceRegionIsItsTurnedFootprint()
+        {
+            using (TestFolder dir = new TestFolder())
+            {
+                aoiKernel kernel = Kernel(dir);
+                CamSample.Write(dir.File("CAM"), "Sample");
+                // Piece 1 turned about its centre: a 2 x 3 mm box at (4.5, 0.5) mm.
+                string map = dir.File("CAM\\Sample\\PcsMap.txt");
+                File.WriteAllText(map, File.ReadAllText(map).Replace("1=4,1", "1=4.5,0.5").Replace("0=0\n1=0", "0=0\n1=90"));
+                kernel.InitialRecipe("Sample", 8, 6, 1);
+                Assert.True(kernel.InitialCAMData(dir.File("CAM\\Sample"), "Sample"));
+                Assert.True(aoiLearn.LearnRecipe(kernel.Recipe, kernel.ProcParam, false, dir.File("Debug")));
+                kernel.ProcParam.PanelSearchRange = 50;
+                Assert.True(aoiLearn.LearnStrip(kernel.Recipe, kernel.ProcParam));
+                aoiStripPieceData turned = Assert.Single(kernel.Recipe.StripList).StripPieceAry.Single(p => p.PieceID == 1);
+                Assert.Equal(new[] { new Rectangle(0, 0, 200, 300), new Rectangle(0, 0, 200, 300) }, new[] { turned.PieceRegionRoi, turned.PieceRegionFullRoi });
             }
         }
 
