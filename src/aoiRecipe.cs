@@ -398,11 +398,11 @@ namespace AOIKernel
 
             //行程
             string file2 = string.Format(@"{0}\{1}", path, "aoiStrip.ini");        
-            SaveStripInfo(StripList, file2);
+            bool is_ok = SaveStripInfo(StripList, file2);
 
             //模板
             string path4 = string.Format(@"{0}\{1}", path,"Match");
-            SaveMatchItems(PieceMatchItems, path4);
+            is_ok &= SaveMatchItems(PieceMatchItems, path4);
 
             //图形资料
             string file5 = string.Format(@"{0}\{1}", path, "aoiCircuit.ini");
@@ -411,12 +411,12 @@ namespace AOIKernel
             string file8 = string.Format(@"{0}\{1}", path, "aoiLineWidth.ini");
             string file9 = string.Format(@"{0}\{1}", path, "aoiLineDist.ini");
             string file0 = string.Format(@"{0}\{1}", path, "aoiIgnore.ini");
-            SaveCircuitItems(PieceCircuitItems, file5);
-            SaveCircuitItems(PieceBaseItems, file6);
-            SaveEdgeItems(PieceEdgeItems, file7);
-            SaveLineCheckItems(PieceLineWidthItems, file8);
-            SaveLineCheckItems(PieceLineDistItems, file9);
-            SaveCircuitItems(PieceIgnoreItems, file0);
+            is_ok &= SaveCircuitItems(PieceCircuitItems, file5);
+            is_ok &= SaveCircuitItems(PieceBaseItems, file6);
+            is_ok &= SaveEdgeItems(PieceEdgeItems, file7);
+            is_ok &= SaveLineCheckItems(PieceLineWidthItems, file8);
+            is_ok &= SaveLineCheckItems(PieceLineDistItems, file9);
+            is_ok &= SaveCircuitItems(PieceIgnoreItems, file0);
 
             if (PieceImage != null)
             {
@@ -427,9 +427,9 @@ namespace AOIKernel
                 }
             }
 
-            InspectParam.Save(string.Format(@"{0}\{1}", path, "aoiInspectParam.ini"));
+            is_ok &= InspectParam.Save(string.Format(@"{0}\{1}", path, "aoiInspectParam.ini"));
 
-            return true;
+            return is_ok;
         }
 
         public bool SaveInspectParam(string path)

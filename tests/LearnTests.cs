@@ -297,6 +297,11 @@ namespace AOIKernel.Tests
                 Assert.True(back.Load(path, true), back.LastError);
                 Assert.Equal(Describe(r), Describe(back));
                 Assert.Equal(40.0, back.InspectParam.SearchRange);
+
+                // A part file that cannot be written (here a folder stands in its place) makes Save answer false.
+                File.Delete(dir.File("Recipe\\Sample\\aoiLineDist.ini"));
+                Directory.CreateDirectory(dir.File("Recipe\\Sample\\aoiLineDist.ini"));
+                Assert.False(r.Save(path, false));
             }
         }
 
