@@ -75,11 +75,16 @@ namespace AOIKernel
                 return null;
 
             Bitmap img = null;
+            Bitmap uimg = null;
             FileStream fs = null;
             try
             {
                 fs = File.Open(file, FileMode.Open, FileAccess.Read);
                 img = new Bitmap(fs);
+                // The bitmap read from the stream is copied while the stream is still open, and
+                // then disposed, so the returned image no longer depends on the stream or the file.
+                uimg = CopyImage(img); // 深度複製
+                img.Dispose(); // 釋放引用
             }
             catch { }
             finally
@@ -89,15 +94,6 @@ namespace AOIKernel
                     fs.Close();
                     fs.Dispose(); // 釋放檔案
                 }
-            }
-
-            Bitmap uimg = null;
-            if (img != null)
-            {
-                // The bitmap read from the stream is copied and then disposed, so the returned
-                // image no longer depends on the closed stream or the file.
-                uimg = CopyImage(img); // 深度複製
-                img.Dispose(); // 釋放引用
             }
             return uimg;
         }
@@ -438,15 +434,17 @@ namespace AOIKernel
                     // Tile j is placed in column j, shifted left by overlap_x per column, and tile
                     // i in row i, with no vertical overlap. In overlapped columns, the tile copied
                     // later overwrites the earlier one. For example, 1000-wide tiles with overlap
-                    // 50 start at x = 0, 950 and 1900.
+                    // 50 start at x = 0, 950 and 1900. A tile reaching past region_size is cut to
+                    // the part inside it.
                     Rectangle img_region = new Rectangle(j * data.Width - j * overlap_x, i * data.Height, data.Width, data.Height);
                     if (blob_region.IntersectsWith(img_region))
                     {
+                        img_region.Intersect(blob_region);
                         MIL_ID mil_temp_img8 = MilBuffer.AttachROI(mil_img8, img_region);
                         MilImageData temp_img_data = new MilImageData(mil_temp_img8);
-                        // The copy writes data.Width bytes per row, so the source tiles are
+                        // The copy writes img_region.Width bytes per row, so the source tiles are
                         // expected to hold one byte per pixel.
-                        CopyImage(data.Width, data.Height, data.Stride, data.Scan0, temp_img_data, 0, 0);
+                        CopyImage(img_region.Width, img_region.Height, data.Stride, data.Scan0, temp_img_data, 0, 0);
                         MIL.MbufFree(mil_temp_img8);
                     }
                 }
@@ -838,12 +836,11 @@ namespace AOIKernel
                 res_pt.X = range.X;
             if (res_pt.Y < range.Y)
                 res_pt.Y = range.Y;
-            // The clamp uses Right and Bottom, which lie one past the last pixel. A clamped point
-            // can therefore sit just outside an image-sized range.
-            if (res_pt.X > range.Right)
-                res_pt.X = range.Right;
-            if (res_pt.Y > range.Bottom)
-                res_pt.Y = range.Bottom;
+            // Right and Bottom lie one past the last pixel, so the clamp stops one short of them.
+            if (res_pt.X > range.Right - 1)
+                res_pt.X = range.Right - 1;
+            if (res_pt.Y > range.Bottom - 1)
+                res_pt.Y = range.Bottom - 1;
             return res_pt;
         }
 

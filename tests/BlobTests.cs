@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Linq;
 using AOIKernel;
 using Matrox.MatroxImagingLibrary;
@@ -96,6 +97,30 @@ namespace AOIKernel.Tests
             Assert.Equal(6 * 4 + 1, square.Contours[2].Length);
             Assert.Equal(new[] { new PointF(10, 90), new PointF(11, 91), new PointF(10, 90) }, pair.Contours[0]);
             Assert.Single(disc.Contours);
+        }
+
+        /// <summary>
+        /// DoMilBlob lays the tiles side by side less the overlap, cuts a tile that reaches past the region
+        /// (issue 11), and drops blobs under the area threshold.
+        /// </summary>
+        [Fact]
+        public void DoMilBlobJoinsTilesAndCutsThemToTheRegion()
+        {
+            // Two 10 x 6 tiles, overlap 2: the second starts at x 8 and reaches x 17, past the 15 px region.
+            MIL_ID left = Paint(MilBuffer.AllocImage8(new Size(10, 6)), (x, y) => x == 1 && y == 1 ? 255 : 0);
+            MIL_ID right = Paint(MilBuffer.AllocImage8(new Size(10, 6)), (x, y) => (x >= 1 && x < 4 || x >= 5) && y >= 2 && y < 4 ? 255 : 0);
+            BitmapData[,] tiles = new BitmapData[2, 1];
+            for (int i = 0; i < 2; i++)
+            {
+                MilImageData data = new MilImageData(i == 0 ? left : right);
+                tiles[i, 0] = new BitmapData { Width = data.Width, Height = data.Height, Stride = data.Stride, Scan0 = data.Scan0 };
+            }
+            List<aoiBlobItem> blobs = aoiProcess.DoMilBlob(tiles, 2, 1, 2, new Size(15, 6), true, 128, 2);
+            MIL.MbufFree(left);
+            MIL.MbufFree(right);
+
+            // The second tile's bar at x 13..17 keeps its part inside, x 13..14; the lone pixel is under the threshold.
+            Assert.Equal(new[] { new Rectangle(9, 2, 3, 2), new Rectangle(13, 2, 2, 2) }, blobs.Select(b => b.BoundingBox));
         }
 
         [Fact]
