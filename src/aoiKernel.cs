@@ -49,8 +49,9 @@ namespace AOIKernel
         private string m_last_error = "";
         private aoiProcessPanel m_proc_panel = new aoiProcessPanel();
         private aoiProcessParam m_proc_param = new aoiProcessParam();
-        private DateTime m_timer_start = DateTime.Now;
-        private DateTime m_timer_temp = DateTime.Now;
+        // Each inspect thread times its own piece.
+        [ThreadStatic] private static DateTime m_timer_start;
+        [ThreadStatic] private static DateTime m_timer_temp;
         private double m_edge_time_sec = 0;
 
         public event EventHandler LearnDataDone = null;
@@ -329,7 +330,7 @@ namespace AOIKernel
             // row by row so each source row lands at the destination stride.
             if (img_pitch == dst_data.Stride)
             {
-                byte[] byte_ary = new byte[dst_data.Width * dst_data.Height];
+                byte[] byte_ary = new byte[dst_data.Stride * dst_data.Height];
                 Marshal.Copy(img_ptr, byte_ary, 0, byte_ary.Length);
                 Marshal.Copy(byte_ary, 0, dst_data.Scan0, byte_ary.Length);
             }
@@ -587,8 +588,10 @@ namespace AOIKernel
         /// </summary>
         private void ProcessFrame(aoiFrameItem frame)
         {
-            // img_reg is the span this frame covers inside the strip buffer.
+            // img_reg is the span this frame covers inside the strip buffer. A reversed strip
+            // arrives from its bottom row up.
             Rectangle img_reg = new Rectangle(0, frame.FrameYID * m_frame_size.Height, m_frame_size.Width, m_frame_size.Height);
+            bool is_frame_reverse_y = m_frame_reverse_y && frame.FrameXID % 2 == 1;
             if (m_proc_panel.StripAry != null)
             {
                 aoiProcessStripItem strip = m_proc_panel.StripAry[frame.FrameXID];
@@ -597,10 +600,10 @@ namespace AOIKernel
                     aoiProcessStripPieceItem pcs_item = strip.StripPieceAry[x];
                     if (!pcs_item.IsProcessed)
                     {
-                        // A piece is queued once the frame that holds its bottom has arrived, or
-                        // on the last frame row whatever its position. The flag stops it from
-                        // being queued twice.
-                        if (pcs_item.StripPieceSearchRoi.Bottom <= img_reg.Bottom || frame.FrameYID >= m_proc_panel.Recipe.FrameNumY - 1)
+                        // A piece is queued once the frame that holds its bottom (its top on a
+                        // reversed strip) has arrived, or on the strip's last frame whatever its
+                        // position. The flag stops it from being queued twice.
+                        if ((is_frame_reverse_y ? pcs_item.StripPieceSearchRoi.Top >= img_reg.Top : pcs_item.StripPieceSearchRoi.Bottom <= img_reg.Bottom) || frame.FrameYPriorityID >= m_proc_panel.Recipe.FrameNumY - 1)
                         {
                             pcs_item.IsProcessed = true;
                             Monitor.Enter(m_piece_queue);
@@ -970,7 +973,10 @@ namespace AOIKernel
                 TimerDump(string.Format("PCS{0} MergeDefect", pcs_item.StripPieceID));
 
                 //--- Sum to panel 
-                m_proc_panel.DefectList.AddRange(def_list);
+                lock (m_proc_panel.DefectList)
+                {
+                    m_proc_panel.DefectList.AddRange(def_list);
+                }
 
                 MIL.MbufFree(mil_pcs_img8);
                 MIL.MbufFree(mil_lay_mask_img1);
