@@ -631,16 +631,17 @@ namespace AOIKernel
         /// </summary>
         public override void Cloae()
         {
+            // stop thread autorun, before the devices and the kernel it uses are closed
+            m_is_autorun_enable_leave = true;
+            m_is_stop_autorun = true;
+            if (m_thread_autorun != null) m_thread_autorun.Join();
+
             base.WriteLog(string.Format("System close"));
             ResetRecipe();
             m_used_info.Save();
             base.Cloae();
 
             m_kernel.Close();
-
-            // stop thread autorun
-            m_is_autorun_enable_leave = true;
-            m_is_stop_autorun = true;
         }
 
         /// <summary>
@@ -1201,6 +1202,7 @@ namespace AOIKernel
                                 // previous panel's result has been written.
                                 m_kernel.PrepareInspect();
                                 WriteLog(string.Format("执行检测, Panel_ID:{0}", m_produce_info.PanelNum));
+                                m_insp_start_time = DateTime.Now;
                                 m_is_inspect_idle = false;
                                 RunProcedureScan();
                                 // When offline, stored images are replayed on their own thread
@@ -1776,7 +1778,7 @@ namespace AOIKernel
                     if (!File.Exists(file_path))
                     {
                         file_path = string.Format("{0}\\Frame_X{1:00}_Y{2:00}.tif", dir_path, x, y);
-                        is_tiff = true;
+                        is_tiff = File.Exists(file_path);
                     }
 
                     if (!File.Exists(file_path))
@@ -1791,7 +1793,10 @@ namespace AOIKernel
                             // Tiff files are decoded into a bitmap before the MIL buffer is
                             // filled. Other formats are loaded straight into a buffer of the
                             // kernel's frame size.
-                            buffer = MilBuffer.AllocImage8FromeBitmap(aoiProcess.LoadImage(file_path));
+                            using (Bitmap bmp = aoiProcess.LoadImage(file_path))
+                            {
+                                buffer = MilBuffer.AllocImage8FromeBitmap(bmp);
+                            }
                         }
                         else
                         {
