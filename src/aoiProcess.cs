@@ -70,7 +70,7 @@ namespace AOIKernel
         public static Bitmap LoadImage(string file)
         {
             // Returns null for a missing file, and also when the file cannot be opened or decoded,
-            // because the catch leaves img null.
+            // because the catch leaves uimg null.
             if (!File.Exists(file))
                 return null;
 
