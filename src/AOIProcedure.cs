@@ -1,6 +1,5 @@
 using System;
 using mjAutomationTools;
-using ProcedureEventArgs = System.EventArgs;
 using Matrox.MatroxImagingLibrary;
 using mjUtility;
 
@@ -15,7 +14,7 @@ namespace AOIKernel
 	{
 		public aoiProcedureAutoLoad(mjMotionExecutor worker)
 		{
-			m_identify = 0x00000003;
+			m_identify = (int)aoiProcedureDefine.AutoLoad;
 			m_machine = worker;
 			// Each procedure takes the executor's detection timeout when it is built, so a later
 			// change to DetectTimeout does not reach a procedure that already exists.
@@ -79,8 +78,7 @@ namespace AOIKernel
 					double db_timeout_ms = worker.AutoLoadTimeoutMS;
 					if (db_timeout_ms > 0)
 					{
-						double ary_elapse = ElapseInSec();
-						if (ary_elapse >= (db_timeout_ms / 1000))
+						if (ElapseInSec() >= (db_timeout_ms / 1000))
 						{
 							worker.QueryLoad.Active = false;
 							m_msg = string.Format("等候入料逾时!");
@@ -168,7 +166,7 @@ namespace AOIKernel
 	{
 		public aoiProcedureAutoUnload(mjMotionExecutor worker)
 		{
-			m_identify = 0x00000004;
+			m_identify = (int)aoiProcedureDefine.AutoUnload;
 			m_machine = worker;
 			m_detect_timeout = m_machine.DetectTimeout;
 		}
@@ -228,8 +226,7 @@ namespace AOIKernel
 					double db_timeout_ms = worker.AutoUnloadTimeoutMS;
 					if (db_timeout_ms > 0)
 					{
-						double ary_elapse = ElapseInSec();
-						if (ary_elapse >= (db_timeout_ms / 1000))
+						if (ElapseInSec() >= (db_timeout_ms / 1000))
 						{
 							worker.QueryUnload.Active = false;
 							m_msg = string.Format("等候出料逾时!");
@@ -296,9 +293,9 @@ namespace AOIKernel
 
 					// Every virtual output is driven inactive before any motion starts, so no
 					// output from an earlier run is left on during homing.
-					for (int ary = 0; ary < worker.VirtualIOControlDevice.OutputPins.Count; ary++)
+					for (int i = 0; i < worker.VirtualIOControlDevice.OutputPins.Count; i++)
 					{
-						worker.VirtualIOControlDevice.OutputPins[ary].Active = false;
+						worker.VirtualIOControlDevice.OutputPins[i].Active = false;
 					}
 
 					worker.AlarmLamp.SetLightYellow();

@@ -122,22 +122,22 @@ namespace AOIKernel
             get { return m_alarm_lamp; }
         }
 
-        private mjCylinder m_align_clinder_crosswise = new mjCylinder();
+        private mjCylinder m_align_cylinder_crosswise = new mjCylinder();
         /// <summary>
         /// 挪動
         /// </summary>
         public mjCylinder AlignClinderCrosswise
         {
-            get { return m_align_clinder_crosswise; }
+            get { return m_align_cylinder_crosswise; }
         }
 
-        private mjCylinder m_align_clinder_vertical = new mjCylinder();
+        private mjCylinder m_align_cylinder_vertical = new mjCylinder();
         /// <summary>
         /// 挪動到定位
         /// </summary>
         public mjCylinder AlignClinderVertical
         {
-            get { return m_align_clinder_vertical; }
+            get { return m_align_cylinder_vertical; }
         }
 
         private mjVacuumTable m_vacuum_table = new mjVacuumTable();
@@ -696,15 +696,15 @@ namespace AOIKernel
             m_alarm_lamp.RedLightPin = m_virtual_io_device.OutputPins[2];
             m_alarm_lamp.BuzzerPin = m_virtual_io_device.OutputPins[3];
 
-            m_align_clinder_crosswise.ActivePin = m_virtual_io_device.OutputPins[6];
-            m_align_clinder_crosswise.NormalPin = null;
-            m_align_clinder_crosswise.ActiveSensor = m_virtual_io_device.InputPins[9];
-            m_align_clinder_crosswise.NormalSensor = null;
+            m_align_cylinder_crosswise.ActivePin = m_virtual_io_device.OutputPins[6];
+            m_align_cylinder_crosswise.NormalPin = null;
+            m_align_cylinder_crosswise.ActiveSensor = m_virtual_io_device.InputPins[9];
+            m_align_cylinder_crosswise.NormalSensor = null;
 
-            m_align_clinder_vertical.ActivePin = m_virtual_io_device.OutputPins[4];
-            m_align_clinder_vertical.NormalPin = null;
-            m_align_clinder_vertical.ActiveSensor = m_virtual_io_device.InputPins[8];
-            m_align_clinder_vertical.NormalSensor = null;
+            m_align_cylinder_vertical.ActivePin = m_virtual_io_device.OutputPins[4];
+            m_align_cylinder_vertical.NormalPin = null;
+            m_align_cylinder_vertical.ActiveSensor = m_virtual_io_device.InputPins[8];
+            m_align_cylinder_vertical.NormalSensor = null;
 
             m_vacuum_table.BlowerPin = null;
             m_vacuum_table.VacuumSwitchPin = m_virtual_io_device.OutputPins[5];

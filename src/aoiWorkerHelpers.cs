@@ -3,7 +3,6 @@ using System.Drawing.Imaging;
 using mjAutomationTools;
 using mjUtility;
 using Matrox.MatroxImagingLibrary;
-using ProcedureEventArgs = System.EventArgs;
 using IniF = mjUtility.IniF;
 
 namespace AOIKernel
@@ -38,7 +37,7 @@ namespace AOIKernel
 		}
 	}
 
-	public class ProcedureMessageEventArgs : ProcedureEventArgs
+	public class ProcedureMessageEventArgs : System.EventArgs
 	{
 		public aoiProcedureDefine Procedure;
 		public string Message;
