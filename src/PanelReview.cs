@@ -55,7 +55,7 @@ namespace AOIKernel
 			//  0x00001000 --> 12
 			//  0x00010000 --> 16
 			//  0x40000000 --> 30
-			int idx = (int)(Math.Log((double)(int)def_type, 2.0) + 0.001);
+			int idx = (int)(Math.Log((int)def_type, 2.0) + 0.001);
 			int num = 0;
 			// Out-of-range indices read as zero instead of throwing.
 			if (idx >= 0 && idx < m_defect_type_num_total.Length)
@@ -75,7 +75,7 @@ namespace AOIKernel
 			//  0x00001000 --> 12
 			//  0x00010000 --> 16
 			//  0x40000000 --> 30
-			int idx = (int)(Math.Log((double)(int)def_type, 2.0) + 0.001);
+			int idx = (int)(Math.Log((int)def_type, 2.0) + 0.001);
 			// Out-of-range indices are ignored without error.
 			if (idx >= 0 && idx < m_defect_type_num_total.Length)
 			{
@@ -93,7 +93,7 @@ namespace AOIKernel
 			//  0x00001000 --> 12
 			//  0x00010000 --> 16
 			//  0x40000000 --> 30
-			int idx = (int)(Math.Log((double)(int)def_type, 2.0) + 0.001);
+			int idx = (int)(Math.Log((int)def_type, 2.0) + 0.001);
 			// Out-of-range indices are ignored without error.
 			if (idx >= 0 && idx < m_defect_type_num_total.Length)
 			{

@@ -649,8 +649,8 @@ namespace AOIKernel
         /// </summary>
         /// <param name="mil_img"></param>
         /// <param name="contours"></param>
-        /// <param name="is_whilt"></param>
-        public static void FillPolygon(MIL_ID mil_img, Point[][] contours, bool is_whilt)
+        /// <param name="is_white"></param>
+        public static void FillPolygon(MIL_ID mil_img, Point[][] contours, bool is_white)
         {
             MIL_ID mil_gra_id = MIL.M_NULL;
             MIL.MgraAlloc(MIL.M_DEFAULT_HOST, ref mil_gra_id);
@@ -666,11 +666,11 @@ namespace AOIKernel
                     // The first contour is filled with one value and every later contour with the
                     // other, so later contours can cut holes into the first. Contours of fewer
                     // than 3 points are skipped.
-                    c = is_whilt ? 0x40FFFFFF : 0x40000000;
+                    c = is_white ? MIL.M_COLOR_WHITE : MIL.M_COLOR_BLACK;
                 }
                 else
                 {
-                    c = is_whilt ? 0x40000000 : 0x40FFFFFF;
+                    c = is_white ? MIL.M_COLOR_BLACK : MIL.M_COLOR_WHITE;
                 }
                 MIL.MgraColor(mil_gra_id, c);
 
@@ -692,12 +692,12 @@ namespace AOIKernel
         /// </summary>
         /// <param name="mil_img"></param>
         /// <param name="contour"></param>
-        /// <param name="is_whilt"></param>
-        public static void FillPolygon(MIL_ID mil_img, Point[] contour, bool is_whilt)
+        /// <param name="is_white"></param>
+        public static void FillPolygon(MIL_ID mil_img, Point[] contour, bool is_white)
         {
             Point[][] contours = new Point[1][];
             contours[0] = contour;
-            FillPolygon(mil_img, contours, is_whilt);
+            FillPolygon(mil_img, contours, is_white);
         }
 
         /// <summary>
@@ -761,8 +761,8 @@ namespace AOIKernel
         /// </summary>
         /// <param name="mil_img"></param>
         /// <param name="contours"></param>
-        /// <param name="is_whilt"></param>
-        public static void FillPolygon(MIL_ID mil_img, PointF[][] contours, bool is_whilt)
+        /// <param name="is_white"></param>
+        public static void FillPolygon(MIL_ID mil_img, PointF[][] contours, bool is_white)
         {
             MIL_ID mil_gra_id = MIL.M_NULL;
             MIL.MgraAlloc(MIL.M_DEFAULT_HOST, ref mil_gra_id);
@@ -775,11 +775,11 @@ namespace AOIKernel
                 double c = 0;
                 if (i == 0)
                 {
-                    c = is_whilt ? 0x40FFFFFF : 0x40000000;
+                    c = is_white ? MIL.M_COLOR_WHITE : MIL.M_COLOR_BLACK;
                 }
                 else
                 {
-                    c = is_whilt ? 0x40000000 : 0x40FFFFFF;
+                    c = is_white ? MIL.M_COLOR_BLACK : MIL.M_COLOR_WHITE;
                 }
                 MIL.MgraColor(mil_gra_id, c);
 
@@ -802,12 +802,12 @@ namespace AOIKernel
         /// </summary>
         /// <param name="mil_img"></param>
         /// <param name="contour"></param>
-        /// <param name="is_whilt"></param>
-        public static void FillPolygon(MIL_ID mil_img, PointF[] contour, bool is_whilt)
+        /// <param name="is_white"></param>
+        public static void FillPolygon(MIL_ID mil_img, PointF[] contour, bool is_white)
         {
             PointF[][] contours = new PointF[1][];
             contours[0] = contour;
-            FillPolygon(mil_img, contours, is_whilt);
+            FillPolygon(mil_img, contours, is_white);
         }
 
         /// <summary>
@@ -950,7 +950,7 @@ namespace AOIKernel
         /// 求邊緣(偏差)
         /// </summary>
         /// <param name="mil_img8_data"></param>
-        /// <param name="cneter_pt"></param>
+        /// <param name="center_pt"></param>
         /// <param name="normal_vec"></param>
         /// <param name="type"></param>
         /// <param name="test_range"></param>
@@ -959,7 +959,7 @@ namespace AOIKernel
         /// <param name="min_diff"></param>
         /// <param name="gray_thd"></param>
         /// <returns></returns>
-        public static unsafe bool FindEdgeByMaxDiff(MilImageData mil_img8_data, PointF cneter_pt, PointF normal_vec, out int res_edge_id, 
+        public static unsafe bool FindEdgeByMaxDiff(MilImageData mil_img8_data, PointF center_pt, PointF normal_vec, out int res_edge_id, 
             FindEdgeType type, int test_range, int test_samp_num, int test_inflate, int min_diff, float gray_thd)
         {
             Rectangle img8_region = new Rectangle(0, 0, mil_img8_data.Size.Width, mil_img8_data.Size.Height);
@@ -968,11 +968,11 @@ namespace AOIKernel
             // for a full compare window plus the inflate gap beyond the ±test_range search span.
             int test_len = test_range + test_samp_num + test_inflate;
 
-            PointF fist_pt = new PointF(cneter_pt.X - normal_vec.X * test_len, cneter_pt.Y - normal_vec.Y * test_len);
-            PointF last_pt = new PointF(cneter_pt.X + normal_vec.X * test_len, cneter_pt.Y + normal_vec.Y * test_len);
+            PointF first_pt = new PointF(center_pt.X - normal_vec.X * test_len, center_pt.Y - normal_vec.Y * test_len);
+            PointF last_pt = new PointF(center_pt.X + normal_vec.X * test_len, center_pt.Y + normal_vec.Y * test_len);
             // Both ends of the line must round into the image, or the method gives up with
             // res_edge_id = 0 and returns false.
-            if (!img8_region.Contains(Point.Round(fist_pt)) || !img8_region.Contains(Point.Round(last_pt)))
+            if (!img8_region.Contains(Point.Round(first_pt)) || !img8_region.Contains(Point.Round(last_pt)))
             {
                 return false;
             }
@@ -980,7 +980,7 @@ namespace AOIKernel
             float[] samples = null;
 
             byte* img8_add = (byte*)mil_img8_data.Scan0;
-            PointF[] points = Geometric.InterpolatePoints(fist_pt, last_pt);
+            PointF[] points = Geometric.InterpolatePoints(first_pt, last_pt);
             samples = new float[points.Length];
             for (int i = 0; i < points.Length; i++)
             {
@@ -1044,7 +1044,7 @@ namespace AOIKernel
             if (find_edge_ID >= 0)
             {
                 // The edge index is relative to the scan centre, so 0 means the edge lies on
-                // cneter_pt, and negative means toward the start side.
+                // center_pt, and negative means toward the start side.
                 res_edge_id = find_edge_ID - (test_length / 2);
             }
 
@@ -1074,29 +1074,29 @@ namespace AOIKernel
         /// 求邊緣(灰度)
         /// </summary>
         /// <param name="mil_img8_data"></param>
-        /// <param name="cneter_pt"></param>
+        /// <param name="center_pt"></param>
         /// <param name="normal_vec"></param>
         /// <param name="type"></param>
         /// <param name="test_range"></param>
         /// <param name="continue_thd"></param>
         /// <param name="gray_thd"></param>
         /// <returns></returns>
-        public static unsafe bool FindEdgeByIntensity(MilImageData mil_img8_data, PointF cneter_pt, PointF normal_vec, out int res_edge_id, 
+        public static unsafe bool FindEdgeByIntensity(MilImageData mil_img8_data, PointF center_pt, PointF normal_vec, out int res_edge_id, 
             FindEdgeType type, int test_range, int continue_thd, float gray_thd)
         {
             Rectangle img8_region = new Rectangle(0, 0, mil_img8_data.Size.Width, mil_img8_data.Size.Height);
             res_edge_id = 0;
 
-            PointF fist_pt = new PointF(cneter_pt.X - normal_vec.X * test_range, cneter_pt.Y - normal_vec.Y * test_range);
-            PointF last_pt = new PointF(cneter_pt.X + normal_vec.X * test_range, cneter_pt.Y + normal_vec.Y * test_range);
-            if (!img8_region.Contains(Point.Round(fist_pt)) || !img8_region.Contains(Point.Round(last_pt)))
+            PointF first_pt = new PointF(center_pt.X - normal_vec.X * test_range, center_pt.Y - normal_vec.Y * test_range);
+            PointF last_pt = new PointF(center_pt.X + normal_vec.X * test_range, center_pt.Y + normal_vec.Y * test_range);
+            if (!img8_region.Contains(Point.Round(first_pt)) || !img8_region.Contains(Point.Round(last_pt)))
             {
                 return false;
             }
 
             float[] samples = null;
             byte* img8_add = (byte*)mil_img8_data.Scan0;
-            PointF[] points = Geometric.InterpolatePoints(fist_pt, last_pt);
+            PointF[] points = Geometric.InterpolatePoints(first_pt, last_pt);
             samples = new float[points.Length];
             for (int i = 0; i < points.Length; i++)
             {
@@ -1153,20 +1153,20 @@ namespace AOIKernel
             return true;
         }
 
-        public static unsafe bool FindContentCount(MilImageData mil_img8_data, PointF cneter_pt, PointF normal_vec, out int res_count,
+        public static unsafe bool FindContentCount(MilImageData mil_img8_data, PointF center_pt, PointF normal_vec, out int res_count,
             FindContentType type,int test_range,float gray_thd)
         {
             Rectangle img8_region = new Rectangle(0, 0, mil_img8_data.Size.Width, mil_img8_data.Size.Height);
             res_count = 0;
-            PointF fist_pt = new PointF(cneter_pt.X - normal_vec.X * test_range, cneter_pt.Y - normal_vec.Y * test_range);
-            PointF last_pt = new PointF(cneter_pt.X + normal_vec.X * test_range, cneter_pt.Y + normal_vec.Y * test_range);
-            if (!img8_region.Contains(Point.Round(fist_pt)) || !img8_region.Contains(Point.Round(last_pt)))
+            PointF first_pt = new PointF(center_pt.X - normal_vec.X * test_range, center_pt.Y - normal_vec.Y * test_range);
+            PointF last_pt = new PointF(center_pt.X + normal_vec.X * test_range, center_pt.Y + normal_vec.Y * test_range);
+            if (!img8_region.Contains(Point.Round(first_pt)) || !img8_region.Contains(Point.Round(last_pt)))
             {
                 return false;
             }
 
             byte* img8_add = (byte*)mil_img8_data.Scan0;
-            PointF[] points = Geometric.InterpolatePoints(fist_pt, last_pt);
+            PointF[] points = Geometric.InterpolatePoints(first_pt, last_pt);
             for (int i = 0; i < points.Length; i++)
             {
                 float value = QuerySubPixelValue(img8_add, mil_img8_data.Size.Width, mil_img8_data.Size.Height, mil_img8_data.Stride, points[i]);
