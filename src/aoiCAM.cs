@@ -62,9 +62,9 @@ namespace AOIKernel
 
         public Bitmap PanelImage;
 
-        private string m_lsat_error = "";
+        private string m_last_error = "";
 
-        public String LastError { get { return m_lsat_error; } }
+        public String LastError { get { return m_last_error; } }
 
         /// <summary>
         /// Clears every loaded value and frees both MIL buffers and the bitmap, so it must run
@@ -103,7 +103,7 @@ namespace AOIKernel
                 MIL.MbufFree(MILPieceMaskImage8); MILPieceMaskImage8 = MIL.M_NULL;
             }
 
-            m_lsat_error = "";
+            m_last_error = "";
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace AOIKernel
             IniFile panel_ini_file = new IniFile();
             if (!panel_ini_file.Load(panel_file_path))
             {
-                m_lsat_error = "PanelMap档案遗失";
+                m_last_error = "PanelMap档案遗失";
                 return false;
             }
 
@@ -137,7 +137,7 @@ namespace AOIKernel
             IniFile piece_ini_file = new IniFile();
             if (!piece_ini_file.Load(piece_file_path))
             {
-                m_lsat_error = "PcsMap档案遗失";
+                m_last_error = "PcsMap档案遗失";
                 return false;
             }
 

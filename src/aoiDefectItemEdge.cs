@@ -64,10 +64,10 @@ namespace AOIKernel
 
             // 缺陷类别
             string type_str2 = "";
-            // Edge types other than Thin, Pad or 0 leave the category empty.
+            // Edge types other than Thin, Pad or Ground leave the category empty.
             if (EdgeType == aoiEdgeType.Thin) { type_str2 = "细线"; }
             else if (EdgeType == aoiEdgeType.Pad) { type_str2 = "焊盘"; }
-            else if (EdgeType == 0) { type_str2 = "其他"; }
+            else if (EdgeType == aoiEdgeType.Ground) { type_str2 = "其他"; }
 
             // 缺陷信息
             DefectInfo += string.Format(" [面积:{0}, 宽:{1}, {2}]", aoiProcess.pixel_to_um_area(DefectArea), aoiProcess.pixel_to_um_length(DefectWidth), type_str2);

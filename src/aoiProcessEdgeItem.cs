@@ -190,13 +190,13 @@ namespace AOIKernel
             {
                 // Width is interpolated linearly along the line. For example, start 10, end 20 and
                 // 6 points give a step of 2; the interior point i=1 gets 12.
-                double width_improve = (width_end - width_start) / (point_ary.Length - 1);
+                double width_step = (width_end - width_start) / (point_ary.Length - 1);
                 // Each end point sits half the configured check width from the centre, so the full
                 // check span equals CheckWidth.
                 float half_check_width = (float)m_line_check_item.CheckWidth / 2;
                 for (int i = 1; i < point_ary.Length - 1; i++)
                 {
-                    aoiProcessPointDistItem proc_point_item = new aoiProcessPointDistItem(point_ary[i], m_normal_vector, width_start + i * width_improve);
+                    aoiProcessPointDistItem proc_point_item = new aoiProcessPointDistItem(point_ary[i], m_normal_vector, width_start + i * width_step);
                     proc_point_item.Update(half_check_width);
                     m_piece_point_dist_list.Add(proc_point_item);
                 }

@@ -118,8 +118,8 @@ namespace AOIKernel
             }
         }
 
-        private string m_lsat_error = "";
-        public string LastError { get { return m_lsat_error; } }
+        private string m_last_error = "";
+        public string LastError { get { return m_last_error; } }
 
         public aoiRecipe()
             : base()
@@ -194,14 +194,14 @@ namespace AOIKernel
                 PieceImage = null;
             }
 
-            m_lsat_error = "";
+            m_last_error = "";
         }
 
         //载入料号，
         public bool Load(string path, bool is_full)
         {
             bool ret = true;
-            m_lsat_error = "";
+            m_last_error = "";
 
             // The folder name is the default Name and CAMName, used when Info.ini is missing. If
             // Info.ini loads, its values replace them.
@@ -269,7 +269,7 @@ namespace AOIKernel
             else
             {
                 ret = false;
-                m_lsat_error += "料号基本资讯读取异常,";
+                m_last_error += "料号基本资讯读取异常,";
             }
 
             CAMData.Reset();
@@ -278,14 +278,14 @@ namespace AOIKernel
             ret &= CAMData.LoadCAM(path, CAMName, is_full, false);
             if (!ret)
             {
-                m_lsat_error += CAMData.LastError + ",";
+                m_last_error += CAMData.LastError + ",";
             }
 
             string file2 = string.Format(@"{0}\{1}", path, "aoiStrip.ini");      
             ret &= LoadStripInfo(StripList, file2);
             if (!ret)
             {
-                m_lsat_error += "行程资讯读取异常,";
+                m_last_error += "行程资讯读取异常,";
             }
 
             if (is_full)
@@ -307,7 +307,7 @@ namespace AOIKernel
                 ret &= LoadCircuitItems(PieceIgnoreItems, file0);
                 if(!ret)
                 {
-                    m_lsat_error += "料号资料读取异常,";
+                    m_last_error += "料号资料读取异常,";
                 }
             }
 
@@ -324,7 +324,7 @@ namespace AOIKernel
             ret &= InspectParam.Load(string.Format(@"{0}\{1}", path, "aoiInspectParam.ini"));
 
             // Removes the trailing separator left by the last appended message.
-            m_lsat_error = m_lsat_error.TrimEnd(new char[] { ',' });
+            m_last_error = m_last_error.TrimEnd(new char[] { ',' });
             return ret;
         }
 
