@@ -37,7 +37,7 @@ namespace AOIKernel
         /// Area is the circle area from RadiusMM, so it is in square millimetres; a radius of 0.5
         /// gives about 0.785.
         /// </summary>
-        public float Area { get { return (3.1415927F * RadiusMM * RadiusMM); } }
+        public float Area { get { return ((float)Math.PI * RadiusMM * RadiusMM); } }
     }
 
     public class aoiCAMData
@@ -129,10 +129,10 @@ namespace AOIKernel
                 return false;
             }
 
-            IniFile psc_mask_ini_file = new IniFile();
+            IniFile pcs_mask_ini_file = new IniFile();
             // The load result is not checked, so the sub piece mask counts and sizes are read from
             // this file even when it is absent.
-            psc_mask_ini_file.Load(pcs_mask_file_path);
+            pcs_mask_ini_file.Load(pcs_mask_file_path);
 
             IniFile piece_ini_file = new IniFile();
             if (!piece_ini_file.Load(piece_file_path))
@@ -147,7 +147,7 @@ namespace AOIKernel
             SubPanelWidth = panel_sec["SubPanelWidth"].ValueInt32;
             SubPanelHeight = panel_sec["SubPanelHeight"].ValueInt32;
 
-            SectionData pcs_mask_sec = psc_mask_ini_file["Info"];
+            SectionData pcs_mask_sec = pcs_mask_ini_file["Info"];
             Int32 sub_pcs_mask_num = pcs_mask_sec["SubPcsMaskNum"].ValueInt32;
             SubPcsMaskWidth = pcs_mask_sec["SubPcsMaskWidth"].ValueInt32;
             SubPcsMaskHeight = pcs_mask_sec["SubPcsMaskHeight"].ValueInt32;
@@ -161,7 +161,7 @@ namespace AOIKernel
             PieceAry = new aoiCAMPieceItem[piece_num];
 
             //Polygan
-            SectionData polygan_point_sec = piece_ini_file["PiecePolygonPointList"];
+            SectionData polygon_point_sec = piece_ini_file["PiecePolygonPointList"];
 
             SectionData piece_sec = piece_ini_file["PieceList"];
             SectionData piece_agl_sec = piece_ini_file["PieceAngle"];
@@ -172,7 +172,7 @@ namespace AOIKernel
             PiecePolygonMM = new PointF[polygon_num + 1];
             for (int i = 0; i < polygon_num; i++)
             {
-                PiecePolygonMM[i] = polygan_point_sec[i.ToString()].ValuePointF;
+                PiecePolygonMM[i] = polygon_point_sec[i.ToString()].ValuePointF;
             }
             // Closes the polygon by copying the first point into the extra slot.
             if (polygon_num > 0)
@@ -220,7 +220,7 @@ namespace AOIKernel
                 pnl_roi = Rectangle.Union(pnl_roi, roi);
             }
 
-            SectionData pcs_mask_sec2 = psc_mask_ini_file["SubPcsMaskList"];
+            SectionData pcs_mask_sec2 = pcs_mask_ini_file["SubPcsMaskList"];
             SubPcsMaskRoiList.Clear();
             List<string> pcs_mask_id_list = new List<string>();
             // Grows like the panel size; if the mask file is missing and no regions are listed, it
@@ -272,14 +272,14 @@ namespace AOIKernel
                         // Mask tiles are named with the "PcsMask-" prefix in front of the key
                         // name.
                         string png_path = string.Format("{0}\\PcsMask-{1}.png", file_path, subpcs_mask_id);
-                        MIL_ID sub_panel_img8 = MilBuffer.AllocImage8(mask_roi.Size);
+                        MIL_ID sub_mask_img8 = MilBuffer.AllocImage8(mask_roi.Size);
                         if (File.Exists(png_path))
                         {
-                            MIL.MbufLoad(png_path, sub_panel_img8);
+                            MIL.MbufLoad(png_path, sub_mask_img8);
                         }
-                        MIL.MbufCopy(sub_panel_img8, sub_mask_img);
+                        MIL.MbufCopy(sub_mask_img8, sub_mask_img);
                         MIL.MbufFree(sub_mask_img);
-                        MIL.MbufFree(sub_panel_img8);
+                        MIL.MbufFree(sub_mask_img8);
                     }
                 }
             }

@@ -65,18 +65,18 @@ namespace AOIKernel
             recipe.PieceAry = new aoiPieceItem[recipe.CAMData.PieceAry.Length];
             for (int i = 0; i < recipe.PieceAry.Length; i++)
             {
-                aoiCAMPieceItem cam_pcs__item = recipe.CAMData.PieceAry[i];
+                aoiCAMPieceItem cam_pcs_item = recipe.CAMData.PieceAry[i];
                 // The base piece is the first piece with angle 0 in CAM order. Its ROI is the one
                 // cut from the panel image, so every template learned below is in unrotated piece
                 // coordinates.
-                if (base_id == -1 && cam_pcs__item.PieceAngle == 0)
+                if (base_id == -1 && cam_pcs_item.PieceAngle == 0)
                 {
                     base_id = i;
                 }
                 aoiPieceItem pcs_item = new aoiPieceItem();
-                pcs_item.PieceID = cam_pcs__item.PieceID;
-                pcs_item.PieceAngle = cam_pcs__item.PieceAngle;
-                pcs_item.PanelPieceRoi = new Rectangle((int)(cam_pcs__item.PanelPieceRoiMM.X / recipe.CAMData.ResolutionMM), (int)(cam_pcs__item.PanelPieceRoiMM.Y / recipe.CAMData.ResolutionMM), recipe.PieceWidth, recipe.PieceHeight);
+                pcs_item.PieceID = cam_pcs_item.PieceID;
+                pcs_item.PieceAngle = cam_pcs_item.PieceAngle;
+                pcs_item.PanelPieceRoi = new Rectangle((int)(cam_pcs_item.PanelPieceRoiMM.X / recipe.CAMData.ResolutionMM), (int)(cam_pcs_item.PanelPieceRoiMM.Y / recipe.CAMData.ResolutionMM), recipe.PieceWidth, recipe.PieceHeight);
                 // Pieces rotated by 90 or 270 take up the transposed footprint on the panel, so
                 // width and height are swapped in their panel ROI.
                 if (pcs_item.PieceAngle == 90 || pcs_item.PieceAngle == 270)
@@ -110,9 +110,9 @@ namespace AOIKernel
             List<RectangleF> pcs_y_group_list = new List<RectangleF>();
             for (int i = 0; i < recipe.CAMData.PieceAry.Length; i++)
             {
-                aoiCAMPieceItem cam_pcs__item = recipe.CAMData.PieceAry[i];
-                RectangleF pcs_x_zone = new RectangleF(cam_pcs__item.PanelPieceRoiMM.X + cam_pcs__item.PanelPieceRoiMM.Width / 2.0f, 0, 0, 0);
-                RectangleF pcs_y_zone = new RectangleF(0, cam_pcs__item.PanelPieceRoiMM.Y + cam_pcs__item.PanelPieceRoiMM.Height / 2.0f, 0, 0);
+                aoiCAMPieceItem cam_pcs_item = recipe.CAMData.PieceAry[i];
+                RectangleF pcs_x_zone = new RectangleF(cam_pcs_item.PanelPieceRoiMM.X + cam_pcs_item.PanelPieceRoiMM.Width / 2.0f, 0, 0, 0);
+                RectangleF pcs_y_zone = new RectangleF(0, cam_pcs_item.PanelPieceRoiMM.Y + cam_pcs_item.PanelPieceRoiMM.Height / 2.0f, 0, 0);
 
                 // Each piece becomes a zone around its centre, with a half-width of
                 // pcs_ext_dist_x. For example, a 40 mm wide piece centred at 20 mm gives an X zone
@@ -123,15 +123,15 @@ namespace AOIKernel
                 pcs_diff_list.Add(pcs_x_zone);
                 pcs_diff_pitch_list.Add(pcs_y_zone);
 
-                bool is_alreay_exit_x = false;
-                bool is_alreay_exit_y = false;
+                bool is_already_exist_x = false;
+                bool is_already_exist_y = false;
 
                 for (int st = 0; st < pcs_x_group_list.Count; st++)
                 {
                     RectangleF x_item = pcs_x_group_list[st];
                     if (x_item.Contains(pcs_x_zone))
                     {
-                        is_alreay_exit_x = true;
+                        is_already_exist_x = true;
                         break;
                     }
                 }
@@ -140,7 +140,7 @@ namespace AOIKernel
                 // zone. Continuing the example, [16, 24] becomes a group of [12, 28]. A later
                 // piece centred at 22 has the zone [18, 26], which falls inside, so it joins the
                 // same column. A piece centred at 25 does not, and starts a new group.
-                if (!is_alreay_exit_x)
+                if (!is_already_exist_x)
                 {
                     pcs_x_zone.Inflate(pcs_ext_dist_x, pcs_ext_dist_y);
                     pcs_x_group_list.Add(pcs_x_zone);
@@ -151,14 +151,14 @@ namespace AOIKernel
                     RectangleF y_item = pcs_y_group_list[st];
                     if (y_item.Contains(pcs_y_zone))
                     {
-                        is_alreay_exit_y = true;
+                        is_already_exist_y = true;
                         break;
                     }
                 }
 
                 // Rows use the same rule as columns. A new row group spans twice the piece zone,
                 // and a piece joins the first existing group that fully contains its zone.
-                if (!is_alreay_exit_y)
+                if (!is_already_exist_y)
                 {
                     pcs_y_zone.Inflate(pcs_ext_dist_y, pcs_ext_dist_pitch_y);
                     pcs_y_group_list.Add(pcs_y_zone);
@@ -453,8 +453,8 @@ namespace AOIKernel
 
                             if (is_debug)
                             {
-                                MIL.MgraColor((MIL_ID)MIL.M_DEFAULT, (double)MIL.M_COLOR888(255, 255, 50));
-                                MIL.MgraLine((MIL_ID)MIL.M_DEFAULT, mil_pcs_debug_img24, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
+                                MIL.MgraColor(MIL.M_DEFAULT, MIL.M_COLOR888(255, 255, 50));
+                                MIL.MgraLine(MIL.M_DEFAULT, mil_pcs_debug_img24, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
                             }
                         }
                     }
@@ -522,7 +522,7 @@ namespace AOIKernel
                             // centre line. The dots from all edges build up a rough centre-line
                             // image.
                             PointF pts = GEO.ExtendVector(pt, nv, -line_width / 2.0f);
-                            MIL.MgraDot((MIL_ID)MIL.M_DEFAULT, mil_pcs_line_width, pts.X, pts.Y);
+                            MIL.MgraDot(MIL.M_DEFAULT, mil_pcs_line_width, pts.X, pts.Y);
                         }
                     }
                 }
@@ -535,11 +535,11 @@ namespace AOIKernel
 
             List<aoiBlobItem> line_width_blob_item_list=aoiProcess.DoBlob(mil_pcs_line_width, true);
 
-            foreach (aoiBlobItem blow_item in line_width_blob_item_list)
+            foreach (aoiBlobItem blob_item in line_width_blob_item_list)
             {
-                for (int c = 0; c < blow_item.Contours.Length; c++)
+                for (int c = 0; c < blob_item.Contours.Length; c++)
                 {
-                    PointF[] ps_line = GEO.PolygonSimplify(blow_item.Contours[c], proc_param.PolygonSimplifyDistThd);
+                    PointF[] ps_line = GEO.PolygonSimplify(blob_item.Contours[c], proc_param.PolygonSimplifyDistThd);
                     // A simplified contour needs at least 3 points to give any segment worth
                     // testing.
                     if (ps_line.Length >= 3)
@@ -553,8 +553,8 @@ namespace AOIKernel
                                 xs_line[i] = ps_line[i].X;
                                 ys_line[i] = ps_line[i].Y;
                             }
-                            MIL.MgraColor((MIL_ID)MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
-                            MIL.MgraLines((MIL_ID)MIL.M_DEFAULT, mil_pcs_line_width_temp2, ps_line.Length, xs_line, ys_line, MIL.M_NULL, MIL.M_NULL, MIL.M_POLYLINE);
+                            MIL.MgraColor(MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
+                            MIL.MgraLines(MIL.M_DEFAULT, mil_pcs_line_width_temp2, ps_line.Length, xs_line, ys_line, MIL.M_NULL, MIL.M_NULL, MIL.M_POLYLINE);
                         }
 
                         List<TempLineItem> temp_line_list = new List<TempLineItem>();
@@ -568,8 +568,7 @@ namespace AOIKernel
                             // candidates.
                             if (ldist >= proc_param.LineWidthMinLength)
                             {
-                                TempLineItem tempLineItem = new TempLineItem(linePt1, linePt2, ldist);
-                                temp_line_list.Add(tempLineItem);
+                                temp_line_list.Add(new TempLineItem(linePt1, linePt2, ldist));
                             }
                         }
 
@@ -680,11 +679,11 @@ namespace AOIKernel
 
                                     if (is_debug)
                                     {
-                                        MIL.MgraColor((MIL_ID)MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
-                                        MIL.MgraLine((MIL_ID)MIL.M_DEFAULT, mil_pcs_line_width_temp3, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
+                                        MIL.MgraColor(MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
+                                        MIL.MgraLine(MIL.M_DEFAULT, mil_pcs_line_width_temp3, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
 
-                                        MIL.MgraColor((MIL_ID)MIL.M_DEFAULT, (double)MIL.M_COLOR888(50, 255, 255));
-                                        MIL.MgraLine((MIL_ID)MIL.M_DEFAULT, mil_pcs_debug_img24, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
+                                        MIL.MgraColor(MIL.M_DEFAULT, MIL.M_COLOR888(50, 255, 255));
+                                        MIL.MgraLine(MIL.M_DEFAULT, mil_pcs_debug_img24, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
                                     }
 
                                     // A rectangle reaching 10 px to both sides of the segment is
@@ -703,8 +702,8 @@ namespace AOIKernel
                                         xs_test[ii] = testPolygon[ii].X;
                                         ys_test[ii] = testPolygon[ii].Y;
                                     }
-                                    MIL.MgraColor((MIL_ID)MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
-                                    MIL.MgraLines((MIL_ID)MIL.M_DEFAULT, mil_pcs_line_width_filter, 5, xs_test, ys_test, MIL.M_NULL, MIL.M_NULL, MIL.M_POLYLINE);
+                                    MIL.MgraColor(MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
+                                    MIL.MgraLines(MIL.M_DEFAULT, mil_pcs_line_width_filter, 5, xs_test, ys_test, MIL.M_NULL, MIL.M_NULL, MIL.M_POLYLINE);
                                 }
                             }
                         }
@@ -778,7 +777,7 @@ namespace AOIKernel
                         if (line_dist > 0)
                         {
                             PointF pts = GEO.ExtendVector(pt, nv, line_dist / 2.0f);
-                            MIL.MgraDot((MIL_ID)MIL.M_DEFAULT, mil_pcs_line_dist, pts.X, pts.Y);
+                            MIL.MgraDot(MIL.M_DEFAULT, mil_pcs_line_dist, pts.X, pts.Y);
                         }
                     }
                 }
@@ -789,11 +788,11 @@ namespace AOIKernel
 
             List<aoiBlobItem> line_dist_blob_item_list = aoiProcess.DoBlob(mil_pcs_line_dist, true);
 
-            foreach (aoiBlobItem blow_item in line_dist_blob_item_list)
+            foreach (aoiBlobItem blob_item in line_dist_blob_item_list)
             {
-                for (int c = 0; c < blow_item.Contours.Length; c++)
+                for (int c = 0; c < blob_item.Contours.Length; c++)
                 {
-                    PointF[] ps_line = GEO.PolygonSimplify(blow_item.Contours[c], proc_param.PolygonSimplifyDistThd);
+                    PointF[] ps_line = GEO.PolygonSimplify(blob_item.Contours[c], proc_param.PolygonSimplifyDistThd);
                     if (ps_line.Length >= 3)
                     {
                         if (is_debug)
@@ -805,8 +804,8 @@ namespace AOIKernel
                                 xs_line[i] = ps_line[i].X;
                                 ys_line[i] = ps_line[i].Y;
                             }
-                            MIL.MgraColor((MIL_ID)MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
-                            MIL.MgraLines((MIL_ID)MIL.M_DEFAULT, mil_pcs_line_dist_temp1, ps_line.Length, xs_line, ys_line, MIL.M_NULL, MIL.M_NULL, MIL.M_POLYLINE);
+                            MIL.MgraColor(MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
+                            MIL.MgraLines(MIL.M_DEFAULT, mil_pcs_line_dist_temp1, ps_line.Length, xs_line, ys_line, MIL.M_NULL, MIL.M_NULL, MIL.M_POLYLINE);
                         }
 
                         List<TempLineItem> temp_line_list = new List<TempLineItem>();
@@ -819,8 +818,7 @@ namespace AOIKernel
                             double ldist = GEO.PointToPointDist(linePt1, linePt2);
                             if (ldist >= proc_param.LineDistMinLength)
                             {
-                                TempLineItem tempLineItem = new TempLineItem(linePt1, linePt2, ldist);
-                                temp_line_list.Add(tempLineItem);
+                                temp_line_list.Add(new TempLineItem(linePt1, linePt2, ldist));
                             }
                         }
 
@@ -916,11 +914,11 @@ namespace AOIKernel
 
                                     if (is_debug)
                                     {
-                                        MIL.MgraColor((MIL_ID)MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
-                                        MIL.MgraLine((MIL_ID)MIL.M_DEFAULT, mil_pcs_line_dist_temp2, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
+                                        MIL.MgraColor(MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
+                                        MIL.MgraLine(MIL.M_DEFAULT, mil_pcs_line_dist_temp2, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
 
-                                        MIL.MgraColor((MIL_ID)MIL.M_DEFAULT, (double)MIL.M_COLOR888(255, 50, 255));
-                                        MIL.MgraLine((MIL_ID)MIL.M_DEFAULT, mil_pcs_debug_img24, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
+                                        MIL.MgraColor(MIL.M_DEFAULT, MIL.M_COLOR888(255, 50, 255));
+                                        MIL.MgraLine(MIL.M_DEFAULT, mil_pcs_debug_img24, lineStartPt.X, lineStartPt.Y, lineEndPt.X, lineEndPt.Y);
                                     }
 
                                     PointF[] testPolygon = new PointF[5];
@@ -936,8 +934,8 @@ namespace AOIKernel
                                         xs_test[ii] = testPolygon[ii].X;
                                         ys_test[ii] = testPolygon[ii].Y;
                                     }
-                                    MIL.MgraColor((MIL_ID)MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
-                                    MIL.MgraLines((MIL_ID)MIL.M_DEFAULT, mil_pcs_line_dist_filter, 5, xs_test, ys_test, MIL.M_NULL, MIL.M_NULL, MIL.M_POLYLINE);
+                                    MIL.MgraColor(MIL.M_DEFAULT, MIL.M_COLOR_WHITE);
+                                    MIL.MgraLines(MIL.M_DEFAULT, mil_pcs_line_dist_filter, 5, xs_test, ys_test, MIL.M_NULL, MIL.M_NULL, MIL.M_POLYLINE);
                                 }
                             }
                         }
@@ -1086,17 +1084,17 @@ namespace AOIKernel
         /// </summary>
         public static bool LearnStrip(aoiRecipe recipe, aoiProcessParam proc_param)
         {
-            Point pcs_offset = recipe.PanelOffset;
+            Point panel_offset = recipe.PanelOffset;
             // Height is rounded to the nearest pixel by adding 0.5 before the cast, then a frame
             // border is added at top and bottom.
-            int pcs_total_height = (int)((recipe.PanelHeightMM / recipe.ResolutionYMM) + 0.5f);
-            pcs_total_height += recipe.FrameBorderSize * 2;
+            int panel_total_height = (int)((recipe.PanelHeightMM / recipe.ResolutionYMM) + 0.5f);
+            panel_total_height += recipe.FrameBorderSize * 2;
 
             // FrameNumY is the ceiling of height divided by frame height. For example, 10250 px
             // with 2000 px frames gives 5 full frames plus a remainder of 250, so 6 frames.
-            recipe.FrameNumY = pcs_total_height / recipe.FrameSize.Height;
+            recipe.FrameNumY = panel_total_height / recipe.FrameSize.Height;
 
-            if (pcs_total_height%recipe.FrameSize.Height!=0)
+            if (panel_total_height%recipe.FrameSize.Height!=0)
             {
                 recipe.FrameNumY += 1;
             }
@@ -1113,8 +1111,7 @@ namespace AOIKernel
                 // stand for the columns of the whole panel.
                 if (pcs_item.PieceYID == 0)
                 {
-                    Rectangle pcs_rect = pcs_item.PanelPieceRoi;
-                    pcs_rect_list.Add(pcs_rect);
+                    pcs_rect_list.Add(pcs_item.PanelPieceRoi);
                 }
             }
 
@@ -1164,8 +1161,7 @@ namespace AOIKernel
                         // The strip is centred on the unit as it was before this column was added.
                         // The column that overflowed starts the next unit.
                         x_pos_list.Add(preLastRect.X + preLastRect.Width / 2);
-                        List<int> unit_id_list2 = unit_id_list.GetRange(0, unit_id_list.Count - 1);
-                        x_id_list.Add(unit_id_list2.ToArray());
+                        x_id_list.Add(unit_id_list.GetRange(0, unit_id_list.Count - 1).ToArray());
                         unit_rect = pcs_rect;
                         unit_id_list.Clear();
                         unit_id_list.Add(i);
@@ -1177,8 +1173,7 @@ namespace AOIKernel
             if (unit_id_list.Count > 0)
             {
                 x_pos_list.Add(unit_rect.X + unit_rect.Width / 2);
-                List<int> unit_id_list2 = unit_id_list.GetRange(0, unit_id_list.Count);
-                x_id_list.Add(unit_id_list2.ToArray());
+                x_id_list.Add(unit_id_list.GetRange(0, unit_id_list.Count).ToArray());
             }
 
             recipe.StripList.Clear();
@@ -1194,7 +1189,7 @@ namespace AOIKernel
                 strip_item.XID = i;
                 // The strip's stage position is its left edge plus the panel offset, converted to
                 // millimetres.
-                strip_item.PositionXMM = (x_pos_list[i] - recipe.FrameSize.Width / 2 + pcs_offset.X) * recipe.ResolutionXMM;
+                strip_item.PositionXMM = (x_pos_list[i] - recipe.FrameSize.Width / 2 + panel_offset.X) * recipe.ResolutionXMM;
                 // The array is sized for one piece per row in each listed column.
                 strip_item.StripPieceAry = new aoiStripPieceData[recipe.PieceNumY * x_id_list[i].Length];
 
@@ -1217,7 +1212,7 @@ namespace AOIKernel
                         int new_x_pcs_pos = pcs_item.PanelPieceRoi.X - strip_panel_rect.X;
                         // Y is shifted by the panel offset but not by any strip origin, because
                         // every strip starts at the top of the panel.
-                        int new_y_pcs_pos = pcs_item.PanelPieceRoi.Y + pcs_offset.Y;
+                        int new_y_pcs_pos = pcs_item.PanelPieceRoi.Y + panel_offset.Y;
 
                         pcs_strip_item.StripPiecePosition = new Point(new_x_pcs_pos, new_y_pcs_pos);
 

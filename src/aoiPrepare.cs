@@ -84,17 +84,17 @@ namespace AOIKernel
                     // match item is therefore trained once per containing piece.
                     for (int r = 0; r < recipe.PieceMatchItems.Count; r++)
                     {
-                        aoiPieceMatchItem reiceipe_match_item = recipe.PieceMatchItems[r];
+                        aoiPieceMatchItem recipe_match_item = recipe.PieceMatchItems[r];
 
                         // Only match areas lying wholly inside the full region are trained. An
                         // area that only partly overlaps is skipped.
-                        if (recipe_strip_piece.PieceRegionFullRoi.Contains(reiceipe_match_item.PieceRoi))
+                        if (recipe_strip_piece.PieceRegionFullRoi.Contains(recipe_match_item.PieceRoi))
                         {
                             MIL_ID PatModel = MIL.M_NULL;
                             // The model is cut from the origin of MilMatchImage8 at the ROI's
                             // size, so that image is expected to hold just the match area.
-                            MIL.MpatAllocModel(MIL.M_DEFAULT_HOST, reiceipe_match_item.MilMatchImage8,
-                                0, 0, reiceipe_match_item.PieceRoi.Width, reiceipe_match_item.PieceRoi.Height, MIL.M_NORMALIZED, ref PatModel);
+                            MIL.MpatAllocModel(MIL.M_DEFAULT_HOST, recipe_match_item.MilMatchImage8,
+                                0, 0, recipe_match_item.PieceRoi.Width, recipe_match_item.PieceRoi.Height, MIL.M_NORMALIZED, ref PatModel);
 
                             // Acceptance and certainty are scores out of 100. Certainty is set
                             // above acceptance.
@@ -103,21 +103,21 @@ namespace AOIKernel
                             // Every occurrence above acceptance is reported, not just the best
                             // one.
                             MIL.MpatSetNumber(PatModel, MIL.M_ALL);
-                            MIL.MpatSetSearchParameter(PatModel, 34L, -9997);
-                            MIL.MpatSetSearchParameter(PatModel, 35L, 100);
-                            MIL.MpatSetSearchParameter(PatModel, 36L, 100);
-                            MIL.MpatSetAngle(PatModel, 128L, -9997);
+                            MIL.MpatSetSearchParameter(PatModel, MIL.M_FAST_FIND, MIL.M_ENABLE);
+                            MIL.MpatSetSearchParameter(PatModel, MIL.M_MIN_SPACING_X, 100);
+                            MIL.MpatSetSearchParameter(PatModel, MIL.M_MIN_SPACING_Y, 100);
+                            MIL.MpatSetAngle(PatModel, MIL.M_SEARCH_ANGLE_MODE, MIL.M_ENABLE);
                             // The search allows up to 10 degrees of rotation either way.
                             MIL.MpatSetAngle(PatModel, MIL.M_SEARCH_ANGLE_DELTA_NEG, 10);
                             MIL.MpatSetAngle(PatModel, MIL.M_SEARCH_ANGLE_DELTA_POS, 10);
 
                             // The model must be preprocessed before it can be used in a search.
-                            MIL.MpatPreprocModel(reiceipe_match_item.MilMatchImage8, PatModel, MIL.M_DEFAULT);
+                            MIL.MpatPreprocModel(recipe_match_item.MilMatchImage8, PatModel, MIL.M_DEFAULT);
 
                             aoiProcessMatchItem process_match_item = new aoiProcessMatchItem
                             {
-                                Index = reiceipe_match_item.Index,
-                                Roi = reiceipe_match_item.PieceRoi,
+                                Index = recipe_match_item.Index,
+                                Roi = recipe_match_item.PieceRoi,
                                 MILAlignModel = PatModel
                             };
 
@@ -166,9 +166,7 @@ namespace AOIKernel
                         if (recipe_strip_piece.PieceRegionRoi.Contains(Point.Round(item.PointStart)) ||
                             recipe_strip_piece.PieceRegionRoi.Contains(Point.Round(item.PointEnd)))
                         {
-                            aoiProcessLineCheckItem process_item = new aoiProcessLineCheckItem(item);
-
-                            process_strip_piece.LineWidthItems.Add(process_item);
+                            process_strip_piece.LineWidthItems.Add(new aoiProcessLineCheckItem(item));
 
                         }
 
@@ -182,9 +180,7 @@ namespace AOIKernel
                         if (recipe_strip_piece.PieceRegionRoi.Contains(Point.Round(item.PointStart)) ||
                             recipe_strip_piece.PieceRegionRoi.Contains(Point.Round(item.PointEnd)))
                         {
-                            aoiProcessLineCheckItem process_item = new aoiProcessLineCheckItem(item);
-
-                            process_strip_piece.LineDistItems.Add(process_item);
+                            process_strip_piece.LineDistItems.Add(new aoiProcessLineCheckItem(item));
 
                         }
 

@@ -107,7 +107,7 @@ namespace AOIKernel.Tests
             for (int i = 0; i < 12; i++)
                 ((byte*)mem)[i] = (byte)i;
             MIL_ID alias = MIL.M_NULL;
-            MIL.MbufCreate2d(MIL.M_DEFAULT_HOST, 3, 3, 8, MIL.M_IMAGE + MIL.M_PROC, 65536L, 4, (ulong)(long)mem, ref alias);
+            MIL.MbufCreate2d(MIL.M_DEFAULT_HOST, 3, 3, 8, MIL.M_IMAGE + MIL.M_PROC, MIL.M_HOST_ADDRESS, 4, (ulong)(long)mem, ref alias);
             MIL_ID frame = MilBuffer.AllocImage8(new Size(3, 3));
             MIL.MbufCopy(alias, frame);
             MIL.MbufFree(alias);

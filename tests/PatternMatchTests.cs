@@ -77,8 +77,8 @@ namespace AOIKernel.Tests
             MIL_ID model = Model(src_id, 30, 20);
             MIL.MpatSetAcceptance(model, 70d);
             MIL.MpatSetCertainty(model, 80d);
-            MIL.MpatSetSearchParameter(model, 34L, -9997);
-            MIL.MpatSetAngle(model, 128L, -9997);
+            MIL.MpatSetSearchParameter(model, MIL.M_FAST_FIND, MIL.M_ENABLE);
+            MIL.MpatSetAngle(model, MIL.M_SEARCH_ANGLE_MODE, MIL.M_ENABLE);
             MIL.MpatSetAngle(model, MIL.M_SEARCH_ANGLE_DELTA_NEG, 10);
             MIL.MpatSetAngle(model, MIL.M_SEARCH_ANGLE_DELTA_POS, 10);
             DrawFiducial(src, 30, 20, false);
