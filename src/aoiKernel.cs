@@ -90,16 +90,16 @@ namespace AOIKernel
             }
             //--- Kernel parameter
             SectionData sec = file["Kernel"];
-            m_online = (bool)sec["Online"].ValueBoolean;
-            m_debug = (bool)sec["Debug"].ValueBoolean;
-            m_thread_num = (int)sec["ThreadNum"].ValueInt32;
-            m_frame_size = (Size)sec["FrameSize"].ValueSize;
-            m_frame_reverse_y = (bool)sec["FrameReverseY"].ValueBoolean;
-            m_frame_border_size = (int)sec["FrameBorderSize"].ValueInt32;
-            m_resolution_x_mm = (float)sec["ResolutionXMM"].ValueSingle;
-            m_resolution_y_mm = (float)sec["ResolutionYMM"].ValueSingle;
-            m_frame_max_x_num = (int)sec["FrameMaxXNum"].ValueInt32;
-            m_frame_max_y_num = (int)sec["FrameMaxYNum"].ValueInt32;
+            m_online = sec["Online"].ValueBoolean;
+            m_debug = sec["Debug"].ValueBoolean;
+            m_thread_num = sec["ThreadNum"].ValueInt32;
+            m_frame_size = sec["FrameSize"].ValueSize;
+            m_frame_reverse_y = sec["FrameReverseY"].ValueBoolean;
+            m_frame_border_size = sec["FrameBorderSize"].ValueInt32;
+            m_resolution_x_mm = sec["ResolutionXMM"].ValueSingle;
+            m_resolution_y_mm = sec["ResolutionYMM"].ValueSingle;
+            m_frame_max_x_num = sec["FrameMaxXNum"].ValueInt32;
+            m_frame_max_y_num = sec["FrameMaxYNum"].ValueInt32;
 
             //--- Init ProcessSetting
             aoiProcess.ResolutionXMM = m_resolution_x_mm;
@@ -118,7 +118,7 @@ namespace AOIKernel
             }
 
             //--- Init MIL Image Buffer
-            m_mil_image_buffer = new MIL_ID[(int)m_frame_max_x_num];
+            m_mil_image_buffer = new MIL_ID[m_frame_max_x_num];
             for (int x = 0; x < m_frame_max_x_num; x++)
             {
                 m_mil_image_buffer[x] = MilBuffer.AllocImage8(new Size(m_frame_size.Width, m_frame_size.Height * m_frame_max_y_num));
@@ -392,9 +392,9 @@ namespace AOIKernel
             Monitor.Exit(m_frame_queue);
         }
 
-        private void ThreadLearnData(object learn_type_id)
+        private void ThreadLearnData(object param_ary)
         {
-            aoiLearnType learn_type = (aoiLearnType)((object[])learn_type_id)[0];
+            aoiLearnType learn_type = (aoiLearnType)((object[])param_ary)[0];
 
             if (LearnDataDone != null)
             {
@@ -569,7 +569,7 @@ namespace AOIKernel
 
             // The camera memory is only aliased and then copied into a buffer this class owns, so
             // the caller may reuse its memory once AddFrame returns.
-            MIL.MbufCreate2d(MIL.M_DEFAULT_HOST, roi.Width, roi.Height, 8, TARGET_ATTRIBUTE, 65536L, pitch, (ulong)(long)img_ptr, ref mil_img_alias);
+            MIL.MbufCreate2d(MIL.M_DEFAULT_HOST, roi.Width, roi.Height, 8, TARGET_ATTRIBUTE, MIL.M_HOST_ADDRESS, pitch, (ulong)(long)img_ptr, ref mil_img_alias);
             MIL.MbufAlloc2d(MIL.M_DEFAULT_HOST, roi.Width, roi.Height, 8, TARGET_ATTRIBUTE, ref mil_img);
             MIL.MbufCopy(mil_img_alias, mil_img);
             MIL.MbufFree(mil_img_alias);
@@ -677,16 +677,16 @@ namespace AOIKernel
                             if (index >= 0)
                             {
                                 //--- Get match position
-                                Point mod_ctr = new Point();
-                                // mod_ctr is the top-left corner of the piece implied by the
+                                Point pcs_match_pos = new Point();
+                                // pcs_match_pos is the top-left corner of the piece implied by the
                                 // match: the found centre minus half the model size minus the
                                 // fiducial's offset inside the piece. Only the first fiducial that
                                 // is found in a piece sets StripPieceMatchRoi. Later fiducials are
                                 // measured against that corner.
-                                mod_ctr.X = (int)ary_x[index] - fid.Width / 2 - fid.X;
-                                mod_ctr.Y = (int)ary_y[index] - fid.Height / 2 - fid.Y;
+                                pcs_match_pos.X = (int)ary_x[index] - fid.Width / 2 - fid.X;
+                                pcs_match_pos.Y = (int)ary_y[index] - fid.Height / 2 - fid.Y;
                                 if (pcs_item.PieceOffsetTable.TableLength == 0)
-                                    pcs_item.StripPieceMatchRoi = new Rectangle(mod_ctr, pcs_item.StripPieceRoi.Size);
+                                    pcs_item.StripPieceMatchRoi = new Rectangle(pcs_match_pos, pcs_item.StripPieceRoi.Size);
 
                                 Point dst_ctr = new Point();
                                 dst_ctr.X = fid.X + fid.Width / 2;
@@ -731,8 +731,7 @@ namespace AOIKernel
 
             TimerDump(string.Format("PCS{0} Align", pcs_item.StripPieceID));
 
-            double rel_block_factor = p.FilterSmallObjectThd;
-            double circle_erode = Math.Sqrt(Math.PI * rel_block_factor);
+            double circle_erode = Math.Sqrt(Math.PI * p.FilterSmallObjectThd);
             if (!m_is_ignore_insp)
             {
                 // Get the insp image according to matched ROI
@@ -920,15 +919,15 @@ namespace AOIKernel
                 // still passed to the panel.
                 if (pcs_item.IsAlign)
                 {
-                    List<aoiDefectItemDC> cir_def_list = InspectLayer(aoiDefectType.Circuit, mil_pcs_img8, mil_lay_mask_img1, pcs_item, (int)m_proc_param.LayerRelativeSize, 
-                        (int)p.LayerCircuitDown, (int)p.LayerCircuitUp, (int)p.LayerCircuitRelDown, (int)p.LayerCircuitRelUp,
+                    List<aoiDefectItemDC> cir_def_list = InspectLayer(aoiDefectType.Circuit, mil_pcs_img8, mil_lay_mask_img1, pcs_item, m_proc_param.LayerRelativeSize, 
+                        p.LayerCircuitDown, p.LayerCircuitUp, p.LayerCircuitRelDown, p.LayerCircuitRelUp,
                         p.LayerCircuitAreaThd, p.LayerCircuitDownAreaThd, p.LayerCircuitUpAreaThd,
                         out up_mean);
                     def_list.AddRange(cir_def_list);
                     TimerDump(string.Format("PCS{0} InspectLayer Circuit", pcs_item.StripPieceID));
 
-                    List<aoiDefectItemDC> base_def_list = InspectLayer(aoiDefectType.Base, mil_pcs_img8, mil_rgn_mask_img1, pcs_item, (int)m_proc_param.LayerRelativeSize,
-                         (int)p.LayerBaseDown, (int)p.LayerBaseUp, (int)p.LayerBaseRelDown, (int)p.LayerBaseRelUp,
+                    List<aoiDefectItemDC> base_def_list = InspectLayer(aoiDefectType.Base, mil_pcs_img8, mil_rgn_mask_img1, pcs_item, m_proc_param.LayerRelativeSize,
+                         p.LayerBaseDown, p.LayerBaseUp, p.LayerBaseRelDown, p.LayerBaseRelUp,
                          p.LayerBaseAreaThd, p.LayerBaseDownAreaThd, p.LayerBaseUpAreaThd,
                          out down_mean);
                     def_list.AddRange(base_def_list);
@@ -937,8 +936,8 @@ namespace AOIKernel
 
                     if (p.ShortIsEnabled)
                     {
-                        List<aoiDefectItemShort> sh_def_list = InspectShort(mil_pcs_img8, mil_rgn_mask_img1, mil_sht_mask_img1, mil_test_img, pcs_item, (int)m_proc_param.LayerRelativeSize, (int)m_proc_param.ShortFilterSize,
-                            (int)p.ShortBaseDown, (int)p.ShortBaseUp, (int)p.ShortBaseRelDown, (int)p.ShortBaseRelUp);
+                        List<aoiDefectItemShort> sh_def_list = InspectShort(mil_pcs_img8, mil_rgn_mask_img1, mil_sht_mask_img1, mil_test_img, pcs_item, m_proc_param.LayerRelativeSize, m_proc_param.ShortFilterSize,
+                            p.ShortBaseDown, p.ShortBaseUp, p.ShortBaseRelDown, p.ShortBaseRelUp);
                         def_list.AddRange(sh_def_list);
                     }
                     TimerDump(string.Format("PCS{0} InspectShort", pcs_item.StripPieceID));
@@ -1017,7 +1016,7 @@ namespace AOIKernel
         /// than rel_down or rel_up. reg_mean returns the mask mean over all tiles, weighted by
         /// pixel count, and is used later to derive the edge threshold.
         /// </summary>
-        private List<aoiDefectItemDC> InspectLayer(aoiDefectType reg, MIL_ID mil_pcs_img8, MIL_ID mil_pcs_mask_img1, aoiProcessStripPieceItem pcs_item, int rel_split_size,
+        private List<aoiDefectItemDC> InspectLayer(aoiDefectType def_type, MIL_ID mil_pcs_img8, MIL_ID mil_pcs_mask_img1, aoiProcessStripPieceItem pcs_item, int rel_split_size,
             int abs_down, int abs_up, int rel_down, int rel_up,
             double area_all, double area_down, double area_up, out float reg_mean)
         {
@@ -1044,11 +1043,11 @@ namespace AOIKernel
 
             for (int x = 0; x < split_num_x; x++)
             {
-                int roi_w = x == split_num_x - 1 ? (int)rel_split_size * 2 : (int)rel_split_size;
+                int roi_w = x == split_num_x - 1 ? rel_split_size * 2 : rel_split_size;
 
                 for (int y = 0; y < split_num_y; y++)
                 {
-                    int roi_h = y == split_num_y - 1 ? (int)rel_split_size * 2 : (int)rel_split_size;
+                    int roi_h = y == split_num_y - 1 ? rel_split_size * 2 : rel_split_size;
 
                     Rectangle clip_reg = new Rectangle(x * rel_split_size, y * rel_split_size, roi_w, roi_h);
                     clip_reg = Rectangle.Intersect(clip_reg, clip_img_roi);
@@ -1158,7 +1157,7 @@ namespace AOIKernel
                 def.DCDefectType = aoiDCDefectType.Dark;
                 MIL.MbufFree(mil_defect_region);
 
-                def.DefectType = reg;
+                def.DefectType = def_type;
 
                 def.IsDebugInfo = m_proc_param.IsDebugDefectInfo;
 
@@ -1199,7 +1198,7 @@ namespace AOIKernel
                 def.DCDefectType = aoiDCDefectType.Light;
                 MIL.MbufFree(mil_defect_region);
 
-                def.DefectType = reg;
+                def.DefectType = def_type;
 
                 def.IsDebugInfo = m_proc_param.IsDebugDefectInfo;
 
@@ -1244,11 +1243,11 @@ namespace AOIKernel
 
             for (int x = 0; x < split_num_x; x++)
             {
-                int roi_w = x == split_num_x - 1 ? (int)rel_split_size * 2 : (int)rel_split_size;
+                int roi_w = x == split_num_x - 1 ? rel_split_size * 2 : rel_split_size;
 
                 for (int y = 0; y < split_num_y; y++)
                 {
-                    int roi_h = y == split_num_y - 1 ? (int)rel_split_size * 2 : (int)rel_split_size;
+                    int roi_h = y == split_num_y - 1 ? rel_split_size * 2 : rel_split_size;
 
                     Rectangle clip_reg = new Rectangle(x * rel_split_size, y * rel_split_size, roi_w, roi_h);
                     clip_reg = Rectangle.Intersect(clip_reg, clip_img_roi);
@@ -1466,19 +1465,19 @@ namespace AOIKernel
                             val_ary.Add(dist);
                         }
                         val_ary.Sort();
-                        int val_media = val_ary.Count > 0 ? val_ary[val_ary.Count / 2] : 0;
+                        int val_median = val_ary.Count > 0 ? val_ary[val_ary.Count / 2] : 0;
                         // Only edges whose normal lies within 0.01 of an axis are used. A vertical
                         // normal moves the pad in Y and a horizontal one moves it in X, and
                         // diagonal edges are left out of both averages. A pad that has no
                         // qualifying edges gets an offset of zero on that axis.
                         if (Math.Abs(edge_item.NormalVector.X) <= 0.01)
                         {
-                            y_offset += edge_item.NormalVector.Y * val_media;
+                            y_offset += edge_item.NormalVector.Y * val_median;
                             y_count++;
                         }
                         else if (Math.Abs(edge_item.NormalVector.Y) <= 0.01)
                         {
-                            x_offset += edge_item.NormalVector.X * val_media;
+                            x_offset += edge_item.NormalVector.X * val_median;
                             x_count++;
                         }
                     }
@@ -1544,14 +1543,14 @@ namespace AOIKernel
                     val_ary.Add(dist);
                 }
                 val_ary.Sort();
-                int val_media = val_ary.Count > 0 ? val_ary[val_ary.Count / 2] : 0;
+                int val_median = val_ary.Count > 0 ? val_ary[val_ary.Count / 2] : 0;
 
                 //--- Part2, check defected point again!?
                 for (int i = 0; i < edge_item.TestPointCount; i += proc_param.EdgeTestGap)
                 {
                     aoiProcessPointItem point_item = edge_item[i];
 
-                    double diff = point_item.TestValue - val_media;
+                    double diff = point_item.TestValue - val_median;
 
                     bool is_convex_dist_abs = point_item.TestValue > convex_dist_abs;
                     bool is_convex_dist_rel = diff > convex_dist_rel;
@@ -1588,7 +1587,7 @@ namespace AOIKernel
                                     aoiProcess.FindEdgeType.Black_to_White, (int)insp_param.EdgeSearchDist, proc_param.EdgeContinueThd, gray_thd);
 
                                 next_point_item.SetTestValue(next_dist);
-                                diff = next_point_item.TestValue - val_media;
+                                diff = next_point_item.TestValue - val_median;
 
                                 is_convex_dist_abs = next_point_item.TestValue > convex_dist_abs;
                                 is_convex_dist_rel = diff > convex_dist_rel;
@@ -1606,7 +1605,7 @@ namespace AOIKernel
                 // The run is closed either at the last test point or when more than EdgeMergeDist
                 // non-defect points in a row follow a defect. Points that fall inside a gap
                 // shorter than that stay in the same defect.
-                int defect_break_gap = edge_item.TestPointCount - 1;
+                int last_point_index = edge_item.TestPointCount - 1;
                 int not_defect_loop = 0;
                 for (int i = 0; i < edge_item.TestPointCount; i++)
                 {
@@ -1626,7 +1625,7 @@ namespace AOIKernel
                         if (defect_list.Count > 0 && not_defect_loop > proc_param.EdgeMergeDist)
                             is_finish = true;
                     }
-                    if (i >= defect_break_gap && defect_list.Count > 0 )
+                    if (i >= last_point_index && defect_list.Count > 0 )
                         is_finish = true;
 
                     if (is_finish)
@@ -1645,7 +1644,7 @@ namespace AOIKernel
                             // or its offset from the median. A bump on an edge that is shifted as
                             // a whole is therefore not under-counted. For example, with TestValue
                             // -4 and median 3, the point adds 7.
-                            double curr_val = Math.Max(Math.Abs(defect_list[x].TestValue), Math.Abs(defect_list[x].TestValue - val_media));
+                            double curr_val = Math.Max(Math.Abs(defect_list[x].TestValue), Math.Abs(defect_list[x].TestValue - val_median));
                             roi_list.Add(defect_list[x].GetTestPoint());
                             dist_sum += curr_val;
                             def_type |= defect_list[x].TestDefectType;
@@ -1712,9 +1711,9 @@ namespace AOIKernel
             foreach (aoiProcessLineCheckItem lc_item in pcs_item.LineWidthItems)
             {
                 PointF pt_start, pt_end;
-                double att1, att2;
+                double w_start, w_end;
                 if (!FilterLineCheckEndPoint(lc_item, (int)insp_param.LineWidthFilterNormalDist, (int)insp_param.LineWidthFilterAlarmDist,
-                    out pt_start, out pt_end, out att1, out att2))
+                    out pt_start, out pt_end, out w_start, out w_end))
                     continue;
 
                 pt_start = pcs_item.PieceOffsetTable.CalFunctionValue_XY(pt_start);
@@ -1724,7 +1723,7 @@ namespace AOIKernel
                 pt_start = Geometric.OffsetPoint(pt_start, pcs_item.StripPieceOffset);
                 pt_end = Geometric.OffsetPoint(pt_end, pcs_item.StripPieceOffset);
 
-                lc_item.Update(pt_start, pt_end, att1, att2, proc_param.LineWidthTestGap);
+                lc_item.Update(pt_start, pt_end, w_start, w_end, proc_param.LineWidthTestGap);
                 
                 // The edge search is kept below the nominal check width, so the search from one
                 // side cannot run past the opposite edge of the line. For example, CheckWidth 6
@@ -1755,12 +1754,12 @@ namespace AOIKernel
                         point_item.EndPoint2, point_item.NormalVector2, out t_dist2,
                         aoiProcess.FindEdgeType.Black_to_White, use_edge_search_dist, proc_param.EdgeContinueThd, gray_thd);
 
-                    int white_count = 0;
+                    int black_count = 0;
                     aoiProcess.FindContentCount(mil_pcs_img8_data, point_item.PiecePoint, point_item.NormalVector,
-                         out white_count, aoiProcess.FindContentType.Black, (int)(lc_item.LineCheckItem.CheckWidth / 2.0 + proc_param.LineWidthTestInflate), gray_thd);
+                         out black_count, aoiProcess.FindContentType.Black, (int)(lc_item.LineCheckItem.CheckWidth / 2.0 + proc_param.LineWidthTestInflate), gray_thd);
 
                     point_item.SetTestEdgeValue(t_dist1, t_dist2);
-                    point_item.SetTestWidth(white_count);
+                    point_item.SetTestWidth(black_count);
                 }
 
                 //--- Auto judge defect
@@ -1789,10 +1788,10 @@ namespace AOIKernel
 
                     bool is_merge_brk = false;
                     bool is_diff_ratio_down = curr_ratio < insp_param.LineWidthDiffRatioDown;
-                    bool is_dif_ratio_up = curr_ratio > insp_param.LineWidthDiffRatioUp;
+                    bool is_diff_ratio_up = curr_ratio > insp_param.LineWidthDiffRatioUp;
                     bool is_wd_ratio_down = curr_wd_ratio < insp_param.LineWidthFillWidthDiffRatioDown;
-                    point_item.SetTestDefectResult(is_diff_ratio_down, is_dif_ratio_up, is_wd_ratio_down, false);
-                    if (is_diff_ratio_down || is_dif_ratio_up || is_wd_ratio_down)
+                    point_item.SetTestDefectResult(is_diff_ratio_down, is_diff_ratio_up, is_wd_ratio_down, false);
+                    if (is_diff_ratio_down || is_diff_ratio_up || is_wd_ratio_down)
                     {
                         not_defect_loop = 0;
                         defect_list.Add(point_item);
@@ -1840,7 +1839,7 @@ namespace AOIKernel
                             // DefectWidth is estimated from the outline point count times
                             // LineWidthTestGap. For example, 3 defect points give 7 outline
                             // points, and with a gap of 2 this yields 13.
-                            def_item.DefectWidth = (roi_list.Count - 1) * (int)m_proc_param.LineWidthTestGap + 1 ;
+                            def_item.DefectWidth = (roi_list.Count - 1) * m_proc_param.LineWidthTestGap + 1 ;
                             def_item.MaxDiffRatio = max_ratio;
                             def_item.MinDiffRatio = min_ratio;
                             def_item.MinFillRatio = min_wd_ratio;
@@ -1876,9 +1875,9 @@ namespace AOIKernel
             foreach (aoiProcessLineCheckItem lc_item in pcs_item.LineDistItems)
             {
                 PointF pt_start, pt_end;
-                double att1, att2;
+                double w_start, w_end;
                 if (!FilterLineCheckEndPoint(lc_item, (int)insp_param.LineDistFilterNormalDist, (int)insp_param.LineDistFilterAlarmDist,
-                    out pt_start, out pt_end, out att1, out att2))
+                    out pt_start, out pt_end, out w_start, out w_end))
                     continue;
 
                 pt_start = pcs_item.PieceOffsetTable.CalFunctionValue_XY(pt_start);
@@ -1888,7 +1887,7 @@ namespace AOIKernel
                 pt_start = Geometric.OffsetPoint(pt_start, pcs_item.StripPieceOffset);
                 pt_end = Geometric.OffsetPoint(pt_end, pcs_item.StripPieceOffset);
 
-                lc_item.Update(pt_start, pt_end, att1, att2, proc_param.LineDistTestGap);
+                lc_item.Update(pt_start, pt_end, w_start, w_end, proc_param.LineDistTestGap);
 
                 // The gap being checked is capped the same way, so the search from one side does
                 // not reach the line on the far side.
@@ -1944,13 +1943,13 @@ namespace AOIKernel
                     if (curr_wd_ratio < min_wd_ratio) min_wd_ratio = curr_wd_ratio;
                     bool is_merge_brk = false;
                     bool is_diff_ratio_down = curr_ratio < insp_param.LineDistDiffRatioDown;
-                    bool is_dif_ratio_up = curr_ratio > insp_param.LineDistDiffRatioUp;
+                    bool is_diff_ratio_up = curr_ratio > insp_param.LineDistDiffRatioUp;
                     // In spacing checks, a fill count below LineDistFillWidthMinValue is also
                     // flagged, whatever the ratio. This sets an absolute minimum on the clear gap.
                     bool is_wd_ratio_down = curr_wd_ratio < insp_param.LineDistFillWidthDiffRatioDown || point_item.TestWidth < insp_param.LineDistFillWidthMinValue;
-                    point_item.SetTestDefectResult(is_diff_ratio_down, is_dif_ratio_up, false, is_wd_ratio_down);
+                    point_item.SetTestDefectResult(is_diff_ratio_down, is_diff_ratio_up, false, is_wd_ratio_down);
 
-                    if (is_diff_ratio_down || is_dif_ratio_up || is_wd_ratio_down)
+                    if (is_diff_ratio_down || is_diff_ratio_up || is_wd_ratio_down)
                     {
                         not_defect_loop = 0;
                         defect_list.Add(point_item);
@@ -1993,7 +1992,7 @@ namespace AOIKernel
                             def_item.PieceDefectRoi = roi;
                             def_item.StripPolygon = Geometric.OffsetPointArrayWithClone(roi_list.ToArray(), pcs_item.StripPieceMatchImageRoi.Location);
                             def_item.LineDefectType = def_type;
-                            def_item.DefectWidth = (roi_list.Count - 1) * (int)m_proc_param.LineDistTestGap + 1 ;
+                            def_item.DefectWidth = (roi_list.Count - 1) * m_proc_param.LineDistTestGap + 1 ;
                             def_item.MaxDiffRatio = max_ratio;
                             def_item.MinDiffRatio = min_ratio;
                             def_item.MinFillRatio = min_wd_ratio;
@@ -2199,9 +2198,8 @@ namespace AOIKernel
                                 // comes before i, i is lowered so it still points to the same
                                 // merge item. Setting j to -1 restarts the inner scan, because the
                                 // merged item may now reach defects that were skipped earlier.
-                                bool b = j < i;
                                 src_defs.RemoveAt(j);
-                                if (b) i--;
+                                if (j < i) i--;
                                 j = -1;
                             }
                         }
